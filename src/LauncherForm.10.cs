@@ -571,6 +571,14 @@ namespace NorsaTra
                     if (Array.IndexOf(BackgroundChoices, bc) >= 0)
                         OptBgChoice = bc;
                 }
+                if (o.ContainsKey("theme"))
+                    OptTheme = Convert.ToString(o["theme"]);
+                if (o.ContainsKey("solid_glass"))
+                    OptSolidGlass = ToBool(o, "solid_glass");
+                if (o.ContainsKey("start_tab"))
+                    OptStartTab = Convert.ToString(o["start_tab"]);
+                if (o.ContainsKey("autostart"))
+                    OptAutoStart = ToBool(o, "autostart");
                 if (o.ContainsKey("forever_locale_chosen"))
                     ForeverLocaleChosen = ToBool(o, "forever_locale_chosen");
                 if (o.ContainsKey("forever_locale"))
@@ -628,7 +636,11 @@ namespace NorsaTra
                     { "bg_rotate", OptBgRotate },
                     { "bg_choice", OptBgChoice },
                     { "forever_locale", ForeverLocale },
-                    { "forever_locale_chosen", ForeverLocaleChosen }
+                    { "forever_locale_chosen", ForeverLocaleChosen },
+                    { "theme", OptTheme },
+                    { "solid_glass", OptSolidGlass },
+                    { "start_tab", OptStartTab },
+                    { "autostart", OptAutoStart }
                 };
                 // UTF8Encoding(false) writes no byte-order mark.
                 File.WriteAllText(StatePath, ser.Serialize(o), new UTF8Encoding(false));

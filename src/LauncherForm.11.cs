@@ -1482,8 +1482,8 @@ namespace NorsaTra
             // Fallback home status text with no placeholder, used in place of home_online when
             // there is no count.
             e["home_status_unknown"] = "Status unavailable";
-            // The stat_ keys are assigned only in the English table. No language block sets them,
-            // so uk, ru and pt hold them only if CloneI18n's result picks them up.
+            // The stat_ keys are assigned only in the English table. No language block sets them:
+            // uk, ru and pt take theirs from the embedded i18n.json (MergeI18nJson).
             e["stat_alliance"] = "Alliance online";
             e["stat_horde"] = "Horde online";
             e["stat_uptime"] = "Since restart";

@@ -24,8 +24,65 @@ using System.Windows.Forms;
 using VelveLor.Services;
 using Microsoft.Win32;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("NorsaTra.Tests")]
 namespace NorsaTra
 {
+    /// <summary>
+    /// The start: builds the form for the default state folder or the one given as the first
+    /// argument, runs it, and installs a staged launcher update once the window has closed.
+    /// </summary>
+    internal static class Program
+    {
+        /// <summary>
+        /// Folder of crash.log; the default state folder until Main knows the real one.
+        /// </summary>
+        private static string CrashDir = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VelveLor");
+
+        [STAThread]
+        static void Main(string[] args)
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.ThreadException += delegate(object sender, ThreadExceptionEventArgs e) { LogCrash(e.Exception); };
+            AppDomain.CurrentDomain.UnhandledException += delegate(object sender, UnhandledExceptionEventArgs e) { LogCrash(e.ExceptionObject as Exception); };
+            LauncherForm form;
+            try
+            {
+                if (args.Length > 0 && args[0].Length > 0)
+                {
+                    CrashDir = Path.GetFullPath(args[0]);
+                    form = new LauncherForm(CrashDir);
+                }
+                else
+                    form = new LauncherForm();
+            }
+            catch (Exception ex)
+            {
+                // A missing signed profile or key stops the launcher before any window exists.
+                LogCrash(ex);
+                MessageBox.Show(ex.Message, "NorsaTra", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
+            Application.Run(form);
+            form.ApplyLauncherUpdateAfterExit();
+        }
+
+        /// <summary>
+        /// Appends a UTC-stamped exception to crash.log in the state folder. Never throws.
+        /// </summary>
+        internal static void LogCrash(Exception ex)
+        {
+            try
+            {
+                Directory.CreateDirectory(CrashDir);
+                File.AppendAllText(Path.Combine(CrashDir, "crash.log"),
+                    DateTime.UtcNow.ToString("o") + " " + ex + Environment.NewLine);
+            }
+            catch { }
+        }
+    }
+
     internal sealed partial class LauncherForm : Form
     {
         /// <summary>

@@ -233,4 +233,20 @@ namespace NorsaTra
             return t.Trim();
         }
     }
+
+    /// <summary>
+    /// One changelog or news entry as FetchFeed fills it from the portal API. Url is kept from
+    /// the answer but nothing opens it.
+    /// </summary>
+    internal sealed class FeedItem
+    {
+        public string Kind;
+        public string Date;
+        public string Title;
+        public string Excerpt;
+        public string Body;
+        public string Url;
+        public string ImageUrl;
+        public bool Truncated;
+    }
 }

@@ -1,0 +1,16 @@
+#!/bin/sh
+# Stand-in for the game client's files: build.sh OUTROOT BUILD writes
+#   OUTROOT/_classic_beta_/WowB.exe  native program (wowb.c) that stays open until closed; Mono
+#                                    names its process "WowB", as the launcher's game poll expects
+#   OUTROOT/_forever_/Wow.exe        small PE whose FileVersion string is BUILD (read by the
+#                                    launcher's installed-build check)
+set -e
+[ $# -eq 2 ] || { echo "usage: $0 OUTROOT BUILD" >&2; exit 2; }
+here=$(cd "$(dirname "$0")" && pwd)
+tmp=$(mktemp -d)
+trap 'rm -rf "$tmp"' EXIT
+mkdir -p "$1/_classic_beta_" "$1/_forever_"
+gcc -O2 -s -o "$1/_classic_beta_/WowB.exe" "$here/wowb.c"
+python3 "$here/verres.py" "$2" "$tmp/v.res"
+printf 'class Wow { static void Main() { } }\n' > "$tmp/w.cs"
+mcs -nologo -out:"$1/_forever_/Wow.exe" -win32res:"$tmp/v.res" "$tmp/w.cs" >/dev/null
