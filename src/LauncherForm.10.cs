@@ -187,7 +187,7 @@ namespace NorsaTra
         /// Recursive delete that ignores every failure, so part of a tree can remain when a file
         /// inside it is locked.
         /// </summary>
-        static void TryDeleteDir(string path)
+        internal static void TryDeleteDir(string path)
         {
             if (!Directory.Exists(path))
                 return;

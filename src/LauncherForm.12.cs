@@ -131,7 +131,7 @@ namespace NorsaTra
             return a;
         }
 
-        private static string Str(Dictionary<string, object> d, string key)
+        internal static string Str(Dictionary<string, object> d, string key)
         {
             // Missing keys, null values and a null dictionary all give "", so manifest comparisons
             // like Str(manifest, "kind") != ... need no null checks.

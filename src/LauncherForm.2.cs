@@ -502,10 +502,10 @@ namespace NorsaTra {
             LblHint.Size = new Size(640, 48);
 
             BtnOpenData = MakeGhostButton("", 8, 640, 220, 36);
-            // Process.Start on a folder path opens it in the shell. Any failure is swallowed, so
-            // the click then has no effect.
+            // Process.Start on a folder path opens it in the shell; where the runtime has no shell
+            // (Mono), xdg-open does. Any failure is swallowed, so the click then has no effect.
             BtnOpenData.Click += delegate {
-                try { System.Diagnostics.Process.Start(AppDataDir); } catch { }
+                try { System.Diagnostics.Process.Start(AppDataDir); } catch { try { System.Diagnostics.Process.Start("xdg-open", "\"" + AppDataDir + "\""); } catch { } }
             };
 
             PanelSetLauncher.Surface.Controls.Add(LblStartHead);

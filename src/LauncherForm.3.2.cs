@@ -32,7 +32,7 @@ namespace NorsaTra
             try
             {
                 Process[] procs = Process.GetProcessesByName("Wow");
-                running = procs != null && procs.Length > 0;
+                running = (procs != null && procs.Length > 0) || IsWowBRunning();
             }
             catch { }
 

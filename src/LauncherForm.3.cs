@@ -270,8 +270,8 @@ namespace NorsaTra
             string invite = DiscordUrl;
             if (string.IsNullOrEmpty(invite) || !invite.StartsWith("https://",
                 StringComparison.OrdinalIgnoreCase)) invite = PortalBase() + "/discord";
-            // Failure to start the browser is ignored silently.
-            try { Process.Start(invite); } catch { }
+            // Without a shell (Mono) xdg-open starts the browser. Failure is ignored silently.
+            try { Process.Start(invite); } catch { try { Process.Start("xdg-open", invite); } catch { } }
         }
 
         Image LoadBackgroundArt()
@@ -471,7 +471,7 @@ namespace NorsaTra
             // slash.
             url = url.TrimEnd('/');
             if (!string.IsNullOrEmpty(path)) url += path;
-            try { Process.Start(url); } catch { }
+            try { Process.Start(url); } catch { try { Process.Start("xdg-open", url); } catch { } }
         }
 
         void OpenReader(FeedItem item)

@@ -263,7 +263,7 @@ namespace NorsaTra
         /// <summary>
         /// Uses the default 90000 ms timeout.
         /// </summary>
-        private static byte[] DownloadBytes(string url)
+        internal static byte[] DownloadBytes(string url)
         {
             return DownloadBytes(url, 90000);
         }
@@ -567,7 +567,7 @@ namespace NorsaTra
         /// the XML key form that FromXmlString reads. It then verifies an RSA SHA-256 signature
         /// over the raw bytes. Malformed base64 or key XML throws instead of returning false.
         /// </summary>
-        private static bool VerifySignature(byte[] data, string sigB64, string publicPem)
+        internal static bool VerifySignature(byte[] data, string sigB64, string publicPem)
         {
             string b64 = publicPem
                 .Replace("-----BEGIN NORSATRA RSA PUBLIC KEY-----", "")
