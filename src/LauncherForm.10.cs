@@ -431,7 +431,7 @@ namespace NorsaTra
         /// True only when rel is non-blank, contains no double dot, is not rooted by a slash or a
         /// drive letter, and resolves to root itself or a path under it.
         /// </summary>
-        static bool IsSafeRelative(string rel, string root)
+        internal static bool IsSafeRelative(string rel, string root)
         {
             if (string.IsNullOrWhiteSpace(rel))
                 return false;

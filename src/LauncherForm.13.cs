@@ -17,7 +17,7 @@ namespace NorsaTra
         /// Declared before Ua, which is built from it.
         /// </summary>
         private static readonly string Version = LauncherVersion();
-        private static readonly string Ua = "NorsaTra-Launcher/" + Version;
+        internal static readonly string Ua = "NorsaTra-Launcher/" + Version;
 
         /// <summary>
         /// Parallel arrays of the interface languages, English first: index 0 is the fallback.

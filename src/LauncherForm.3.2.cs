@@ -164,7 +164,7 @@ namespace NorsaTra
         /// Otherwise the whole trimmed FileVersion is returned. An unreadable file gives an empty
         /// string.
         /// </summary>
-        private static string ReadForeverExeVersion(string exe)
+        internal static string ReadForeverExeVersion(string exe)
         {
             try
             {

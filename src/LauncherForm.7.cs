@@ -741,7 +741,7 @@ namespace NorsaTra
         /// style. E.g. "Data\data\data.012" is true and "Data/data/index.idx" is false. Null is
         /// treated as empty.
         /// </summary>
-        private static bool IsCascDataArchive(string rel) {
+        internal static bool IsCascDataArchive(string rel) {
             string p = (rel ?? "").Replace('\\', '/');
             int slash = p.LastIndexOf('/');
             string file = slash >= 0 ? p.Substring(slash + 1) : p;
@@ -755,7 +755,7 @@ namespace NorsaTra
         /// 101,048,576 bytes, and an unknown size fails. Other files need an exact size and a
         /// matching SHA-256, and an empty hash fails.
         /// </summary>
-        private static bool ForeverPayloadReady(string full, long size, string sha, string rel) {
+        internal static bool ForeverPayloadReady(string full, long size, string sha, string rel) {
             if (String.IsNullOrEmpty(full) || !File.Exists(full))
                 return false;
             long have = new FileInfo(full).Length;

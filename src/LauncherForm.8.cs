@@ -179,7 +179,7 @@ namespace NorsaTra
         /// Counts as index data only when Data/data holds a data.000 of at least 200 MiB
         /// (209,715,200 bytes) and at least one .idx file. Any IO error gives false.
         /// </summary>
-        private static bool ForeverHasCascIndexes(string clientRoot)
+        internal static bool ForeverHasCascIndexes(string clientRoot)
         {
             try {
                 string dataDir = Path.Combine(clientRoot ?? "", "Data", "data");

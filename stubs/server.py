@@ -22,6 +22,7 @@ from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 HERE = os.path.dirname(os.path.abspath(__file__))
 sys.path.insert(0, HERE)
 import signing  # noqa: E402
+from common import Reply  # noqa: E402
 
 MODULES = [importlib.import_module(m) for m in ["portal", "cdn", "addons", "launcher_update", "client_manifest"]
            if os.path.isfile(os.path.join(HERE, m + ".py"))]
@@ -109,7 +110,6 @@ class Handler(BaseHTTPRequestHandler):
 
 
 def signing_reply(data):
-    from common import Reply
     return Reply(200, "text/plain; charset=utf-8", signing.sign(data).encode("ascii"))
 
 
@@ -132,7 +132,7 @@ def hold(conn):
 
 
 def realm(port):
-    s = socket.create_server(("0.0.0.0", port), reuse_port=False)
+    s = socket.create_server(("0.0.0.0", port))
     while True:
         conn, _ = s.accept()
         threading.Thread(target=hold, args=(conn,), daemon=True).start()
