@@ -74,7 +74,9 @@ namespace NorsaTra
                     float scale = Math.Max((float)Width / Art.Width, (float)Height / Art.Height);
                     float w = Art.Width * scale, h = Art.Height * scale;
                     cg.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                    cg.DrawImage(Art, (Width - w) / 2f, (Height - h) / 2f, w, h);
+                    // Two spare pixels on each side keep the smoothing's faded outer rim out of
+                    // the panel.
+                    cg.DrawImage(Art, (Width - w) / 2f - 2, (Height - h) / 2f - 2, w + 4, h + 4);
                     using (SolidBrush dim = new SolidBrush(Color.FromArgb(DimOpacity, 0, 0, 0)))
                         cg.FillRectangle(dim, 0, 0, Width, Height);
                 }
@@ -82,6 +84,27 @@ namespace NorsaTra
                 CacheDim = DimOpacity;
             }
             g.DrawImageUnscaled(Cache, 0, 0);
+        }
+
+        /// <summary>
+        /// A whole-panel invalidation (theme, glass or art change, 3.cs RestyleAccent and
+        /// ApplyBgChoice) must repaint every control over the art. Invalidate(true) under Mono
+        /// reaches only the direct children and the transparent ones below them, so the opaque
+        /// descendants (chips, settings rows) are invalidated here too.
+        /// </summary>
+        protected override void OnInvalidated(InvalidateEventArgs e)
+        {
+            base.OnInvalidated(e);
+            if (e.InvalidRect == ClientRectangle) InvalidateTree(this);
+        }
+
+        static void InvalidateTree(Control parent)
+        {
+            foreach (Control c in parent.Controls)
+            {
+                c.Invalidate();
+                InvalidateTree(c);
+            }
         }
 
         protected override void Dispose(bool disposing)
@@ -296,21 +319,15 @@ namespace NorsaTra
     /// </summary>
     internal sealed class TransferStrip : Control
     {
-        private int Percent;
+        /// <summary>
+        /// Progress from 0 to 100, a plain field like NavTab.Selected: the caller invalidates.
+        /// </summary>
+        public int Value;
 
         public TransferStrip()
         {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw
                 | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-        }
-
-        /// <summary>
-        /// Progress from 0 to 100; setting it repaints the strip.
-        /// </summary>
-        public int Value
-        {
-            get { return Percent; }
-            set { Percent = value; Invalidate(); }
         }
 
         protected override void OnPaintBackground(PaintEventArgs e)
@@ -325,7 +342,7 @@ namespace NorsaTra
             using (SolidBrush track = new SolidBrush(Theme.Alpha(60, Theme.AccentDim)))
                 g.FillRectangle(track, ClientRectangle);
             using (SolidBrush fill = new SolidBrush(Theme.Accent))
-                g.FillRectangle(fill, 0, 0, Width * Percent / 100, Height);
+                g.FillRectangle(fill, 0, 0, Width * Value / 100, Height);
         }
     }
 }

@@ -183,7 +183,7 @@ namespace NorsaTra
         /// "BAD_SIGNATURE", which callers map to err_sig. The bytes are then read as UTF-8 JSON
         /// (a leading BOM is dropped) and must hold an object.
         /// </summary>
-        private static Dictionary<string, object> ReadSignedManifest(byte[] envelope, string signatureB64, string publicPem)
+        internal static Dictionary<string, object> ReadSignedManifest(byte[] envelope, string signatureB64, string publicPem)
         {
             if (!VerifySignature(envelope, signatureB64, publicPem))
                 throw new Exception("BAD_SIGNATURE");

@@ -567,7 +567,7 @@ namespace NorsaTra
         /// the XML key form that FromXmlString reads. It then verifies an RSA SHA-256 signature
         /// over the raw bytes. Malformed base64 or key XML throws instead of returning false.
         /// </summary>
-        internal static bool VerifySignature(byte[] data, string sigB64, string publicPem)
+        private static bool VerifySignature(byte[] data, string sigB64, string publicPem)
         {
             string b64 = publicPem
                 .Replace("-----BEGIN NORSATRA RSA PUBLIC KEY-----", "")

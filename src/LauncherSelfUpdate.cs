@@ -1,7 +1,7 @@
 /*
  * Launcher self-update. The update manifest (config key launcher_manifest_url) is a JSON object
- * signed like every other document (detached base64 signature at url + ".sig", checked with
- * VerifySignature):
+ * signed like every other document (detached base64 signature at url + ".sig", read with
+ * ReadSignedManifest):
  *     {"version": "1.8.60.0", "url": "https://host/path/NorsaTra.exe", "sha256": "<64 hex>"}
  * version is the dotted launcher version; url is the release file, which is the new launcher
  * executable itself; sha256 is that file's hash. A manifest without url means "manual update
@@ -15,8 +15,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Text;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace NorsaTra
@@ -29,6 +27,10 @@ namespace NorsaTra
         {
             /// <summary>Dotted launcher version, compared with the running Version.</summary>
             public string Version;
+            /// <summary>Where the release file (the new executable) is fetched from.</summary>
+            internal string Url;
+            /// <summary>Lower-case SHA-256 hex of the release file.</summary>
+            internal string Sha256;
         }
 
         /// <summary>
@@ -47,28 +49,31 @@ namespace NorsaTra
         /// </summary>
         public static Release Parse(byte[] envelope, string signature, string publicPem)
         {
-            if (!LauncherForm.VerifySignature(envelope, signature, publicPem))
-                throw new Exception("BAD_SIGNATURE");
-            Dictionary<string, object> manifest = Read(envelope);
+            Dictionary<string, object> manifest = LauncherForm.ReadSignedManifest(envelope, signature, publicPem);
             if (LauncherForm.Str(manifest, "url") == "")
                 return null;
-            return new Release { Version = LauncherForm.Str(manifest, "version") };
+            return new Release
+            {
+                Version = LauncherForm.Str(manifest, "version"),
+                Url = LauncherForm.Str(manifest, "url"),
+                Sha256 = LauncherForm.Str(manifest, "sha256").ToLowerInvariant()
+            };
         }
 
         /// <summary>
-        /// Downloads the release file the manifest names into the stage folder beside exePath and
-        /// checks its SHA-256. Returns the stage folder; on a mismatch the folder is removed and
-        /// the call throws. The envelope was verified by Parse, so signature is not checked again.
+        /// Downloads the release file into the stage folder beside exePath and checks its SHA-256.
+        /// Returns the stage folder; on a mismatch the folder is removed and the call throws. The
+        /// release already carries what the signed envelope said, so envelope and signature are
+        /// not read again.
         /// </summary>
         public static string Stage(string exePath, Release r, byte[] envelope, string signature)
         {
-            Dictionary<string, object> manifest = Read(envelope);
             string stage = Path.Combine(Path.GetDirectoryName(exePath), "launcher-update");
             LauncherForm.TryDeleteDir(stage);
             Directory.CreateDirectory(stage);
             string staged = Path.Combine(stage, Path.GetFileName(exePath));
-            File.WriteAllBytes(staged, DownloadEnvelope(LauncherForm.Str(manifest, "url")));
-            if (LauncherForm.Sha256File(staged) != LauncherForm.Str(manifest, "sha256").ToLowerInvariant())
+            File.WriteAllBytes(staged, DownloadEnvelope(r.Url));
+            if (LauncherForm.Sha256File(staged) != r.Sha256)
             {
                 Cleanup(stage, false);
                 throw new Exception("Launcher update " + r.Version + ": checksum mismatch");
@@ -143,13 +148,6 @@ namespace NorsaTra
                     DateTime.UtcNow.ToString("o") + " " + message + Environment.NewLine);
             }
             catch { }
-        }
-
-        /// <summary>Decodes the manifest bytes as a UTF-8 JSON object.</summary>
-        private static Dictionary<string, object> Read(byte[] envelope)
-        {
-            return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(
-                Encoding.UTF8.GetString(envelope));
         }
 
         /// <summary>Quotes a path for /bin/sh.</summary>

@@ -79,15 +79,17 @@ namespace NorsaTra.Tests
                 string exe = Path.Combine(TempDir(), "NorsaTra.exe");
                 File.WriteAllText(exe, "old");
                 string url = "http://127.0.0.1:" + port + "/NorsaTra.exe";
-                var r = new LauncherSelfUpdate.Release { Version = "9.9.9.9" };
+                Func<string, string> stage = sha =>
+                {
+                    byte[] doc = Encoding.UTF8.GetBytes("{\"version\":\"9.9.9.9\",\"url\":\"" + url + "\",\"sha256\":\"" + sha + "\"}");
+                    string sig = Sign(doc);
+                    return LauncherSelfUpdate.Stage(exe, LauncherSelfUpdate.Parse(doc, sig, Pem), doc, sig);
+                };
+                string staged = stage(Sha(release).ToUpperInvariant());
+                Assert.Equal(release, File.ReadAllBytes(Path.Combine(staged, "NorsaTra.exe")));
 
-                byte[] good = Encoding.UTF8.GetBytes("{\"version\":\"9.9.9.9\",\"url\":\"" + url + "\",\"sha256\":\"" + Sha(release).ToUpperInvariant() + "\"}");
-                string stage = LauncherSelfUpdate.Stage(exe, r, good, Sign(good));
-                Assert.Equal(release, File.ReadAllBytes(Path.Combine(stage, "NorsaTra.exe")));
-
-                byte[] bad = Encoding.UTF8.GetBytes("{\"version\":\"9.9.9.9\",\"url\":\"" + url + "\",\"sha256\":\"" + Sha(new byte[0]) + "\"}");
-                Assert.Throws<Exception>(() => LauncherSelfUpdate.Stage(exe, r, bad, Sign(bad)));
-                Assert.False(Directory.Exists(stage));
+                Assert.Throws<Exception>(() => stage(Sha(new byte[0])));
+                Assert.False(Directory.Exists(staged));
                 Assert.Equal("old", File.ReadAllText(exe));
             }
             finally { http.Stop(); }
