@@ -324,7 +324,7 @@ namespace NorsaTra
             }
             if (AddonCatalog.Count == 0 && ins == 0)
             {
-                var msg = !string.IsNullOrEmpty(CatalogError) ? CatalogError : T["addons_catalog_empty"];
+                var msg = !string.IsNullOrEmpty(CatalogError) ? CatalogError : T["addons_filter_empty"];
                 AddCatalogHint(msg, w, 0);
                 AddonRows.Relayout();
                 return;
@@ -840,19 +840,18 @@ namespace NorsaTra
         }
 
         /// <summary>
-        /// Works like FindInstalledDir but only answers yes or no. Instead of HasAddonToc it checks
-        /// for "&lt;folder&gt;\&lt;folder&gt;.toc", and it is used before a removal.
+        /// Works like FindInstalledDir but only answers yes or no, and it is used before a removal.
         /// </summary>
         private bool CatalogAddonInstalled(CatalogAddon it, string addonsDir)
         {
             if (it == null || string.IsNullOrEmpty(addonsDir) || !Directory.Exists(addonsDir)) return false;
-            if (File.Exists(Path.Combine(addonsDir, it.Name, it.Name + ".toc"))) return true;
+            if (HasAddonToc(Path.Combine(addonsDir, it.Name))) return true;
             if (it.Folders != null)
                 for (var i = 0; i < it.Folders.Length; i++)
                 {
                     var f = it.Folders[i];
                     if (string.IsNullOrEmpty(f)) continue;
-                    if (File.Exists(Path.Combine(addonsDir, f, f + ".toc"))) return true;
+                    if (HasAddonToc(Path.Combine(addonsDir, f))) return true;
                 }
 
             try

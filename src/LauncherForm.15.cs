@@ -60,8 +60,9 @@ namespace NorsaTra
 
         /// <summary>
         /// Opens the active client's Interface\AddOns folder in the shell, creating it first. With
-        /// no client folder the path message says what to pick instead. A failure to open is
-        /// swallowed, as for the data folder button.
+        /// no client folder the path message says what to pick instead. Where the runtime has no
+        /// shell (Mono), xdg-open opens it; a failure to open is swallowed, as for the data folder
+        /// button.
         /// </summary>
         private void OpenAddonsFolder()
         {
@@ -77,7 +78,7 @@ namespace NorsaTra
                 Directory.CreateDirectory(dir);
                 System.Diagnostics.Process.Start(dir);
             }
-            catch { }
+            catch { try { System.Diagnostics.Process.Start("xdg-open", "\"" + dir + "\""); } catch { } }
         }
     }
 }
