@@ -3,6 +3,8 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 
+// Mono's WinForms is not safe with two forms' message loops on two threads at once.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 namespace NorsaTra.Tests
 {
     /// <summary>
