@@ -123,22 +123,7 @@ namespace NorsaTra
                     if (online)
                         SetStatus(T["status_t12_ready"]);
                 } catch (Exception ex) {
-                    string msg = ex.Message ?? "";
-                    if (msg == "CANCELLED")
-                        msg = T["status_cancelled"];
-                    else if (msg == "shared")
-                        msg = T["err_forever_shared"];
-                    else if (msg == "disk")
-                        msg = T["err_forever_disk"];
-                    else if (msg == "old")
-                        msg = T["err_forever_old"];
-                    else if (msg == "BAD_SIGNATURE")
-                        msg = T["err_sig"];
-                    else if (ex is InvalidOperationException && IsIdxError(ex)) {
-                        ForeverCdnUpdate.MarkIdxFailed(product);
-                        msg = T["err_forever_idx"];
-                    } else if (ex is InvalidOperationException)
-                        msg = T["err_forever_build"];
+                    string msg = ForeverErrorText(ex, product);
                     LogSync("sync", ex);
                     SetStatus(msg);
                     BeginInvoke(new Action(delegate {

@@ -865,25 +865,7 @@ namespace NorsaTra
                     SetStats("");
                     SetProgress(100);
                 } catch (Exception ex) {
-                    // Known short messages are mapped to translated texts. An
-                    // InvalidOperationException becomes either an index error, which also marks
-                    // the indexes failed for the next run, or a generic build error.
-                    string msg = ex.Message ?? "";
-                    if (msg == "CANCELLED")
-                        msg = T["status_cancelled"];
-                    else if (msg == "shared")
-                        msg = T["err_forever_shared"];
-                    else if (msg == "disk")
-                        msg = T["err_forever_disk"];
-                    else if (msg == "old")
-                        msg = T["err_forever_old"];
-                    else if (msg == "BAD_SIGNATURE")
-                        msg = T["err_sig"];
-                    else if (ex is InvalidOperationException && IsIdxError(ex)) {
-                        ForeverCdnUpdate.MarkIdxFailed(product);
-                        msg = T["err_forever_idx"];
-                    } else if (ex is InvalidOperationException)
-                        msg = T["err_forever_build"];
+                    string msg = ForeverErrorText(ex, product);
                     SetStatus(msg);
                     // BeginInvoke is needed because this code runs on a pool thread.
                     BeginInvoke(new Action(delegate {
@@ -894,6 +876,32 @@ namespace NorsaTra
                     SetBusy(false);
                 }
             });
+        }
+
+        /// <summary>
+        /// Known short messages are mapped to translated texts. An
+        /// InvalidOperationException becomes either an index error, which also marks
+        /// the indexes failed for the next run, or a generic build error.
+        /// </summary>
+        private string ForeverErrorText(Exception ex, string product)
+        {
+            string msg = ex.Message ?? "";
+            if (msg == "CANCELLED")
+                msg = T["status_cancelled"];
+            else if (msg == "shared")
+                msg = T["err_forever_shared"];
+            else if (msg == "disk")
+                msg = T["err_forever_disk"];
+            else if (msg == "old")
+                msg = T["err_forever_old"];
+            else if (msg == "BAD_SIGNATURE")
+                msg = T["err_sig"];
+            else if (ex is InvalidOperationException && IsIdxError(ex)) {
+                ForeverCdnUpdate.MarkIdxFailed(product);
+                msg = T["err_forever_idx"];
+            } else if (ex is InvalidOperationException)
+                msg = T["err_forever_build"];
+            return msg;
         }
 
         /// <summary>
