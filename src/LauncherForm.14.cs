@@ -332,13 +332,7 @@ namespace NorsaTra
         private void SyncForeverRequiredAddons(string clientDir)
         {
             Dictionary<string, object> manifest = GetSignedManifest(Str(Config, "manifest_url"), LoadPublicPem(), 90000);
-            // Same base as SyncClient: base_url, else portal_url + "/client", without a trailing
-            // slash.
-            string baseUrl = Str(manifest, "base_url");
-            if (String.IsNullOrEmpty(baseUrl))
-                baseUrl = Str(Config, "portal_url").TrimEnd('/') + "/client";
-            baseUrl = baseUrl.TrimEnd('/');
-            SyncManifestAddons(clientDir, manifest, baseUrl, false, true);
+            SyncManifestAddons(clientDir, manifest, ClientManifestBaseUrl(manifest), false, true);
             RemoveRetiredAddons(clientDir, manifest);
         }
 

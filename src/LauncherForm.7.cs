@@ -195,6 +195,19 @@ namespace NorsaTra
         }
 
         /// <summary>
+        /// Base of the client manifest's relative add-on and file URLs.
+        /// </summary>
+        private string ClientManifestBaseUrl(Dictionary<string, object> manifest)
+        {
+            string baseUrl = Str(manifest, "base_url");
+            // Without base_url, URLs resolve against portal_url plus "/client". The trailing slash
+            // is trimmed so later joins add exactly one.
+            if (String.IsNullOrEmpty(baseUrl))
+                baseUrl = Str(Config, "portal_url").TrimEnd('/') + "/client";
+            return baseUrl.TrimEnd('/');
+        }
+
+        /// <summary>
         /// Runs a full sync for the selected channel and returns the client root to use. That root
         /// can differ from wowRoot when the HD client is downloaded into its own folder. Order:
         /// manifest and client files first, then the required exe check, realm list, add-on
@@ -206,12 +219,7 @@ namespace NorsaTra
             string rsaXml = LoadPublicPem();
             // The public key read by LoadPublicPem is passed in with the manifest URL from Config.
             Dictionary<string, object> manifest = GetSignedManifest(Str(Config, "manifest_url"), rsaXml, 90000);
-            string baseUrl = Str(manifest, "base_url");
-            // Without base_url, URLs resolve against portal_url plus "/client". The trailing slash
-            // is trimmed so later joins add exactly one.
-            if (String.IsNullOrEmpty(baseUrl))
-                baseUrl = Str(Config, "portal_url").TrimEnd('/') + "/client";
-            baseUrl = baseUrl.TrimEnd('/');
+            string baseUrl = ClientManifestBaseUrl(manifest);
 
             bool isHd = Channel == ChannelHd;
             bool hasExe = HasUsableWowExe(wowRoot);
