@@ -11,13 +11,11 @@ Catalog: filtered by game, q (in title, name or summary, ignoring case) and cate
 index/limit paged; total counts the filtered list; categories are every category of the game.
 Category ids are computed from the slug (2 + crc32 % 1000000), so they stay the same between requests.
 """
-import io
 import json
 import os
-import zipfile
 import zlib
 
-from common import Reply, json_reply, not_found
+from common import Reply, json_reply, not_found, zip_folders
 
 
 def _root(content):
@@ -98,15 +96,8 @@ def download(content, aid, fid):
     if meta.get("file"):
         with open(os.path.join(d, os.path.basename(meta["file"])), "rb") as f:
             return Reply(200, "text/html; charset=utf-8", f.read())
-    buf = io.BytesIO()
-    with zipfile.ZipFile(buf, "w", zipfile.ZIP_DEFLATED) as z:
-        for folder in sorted(f for f in os.listdir(d) if os.path.isdir(os.path.join(d, f))):
-            for top, dirs, names in os.walk(os.path.join(d, folder)):
-                dirs.sort()
-                for n in sorted(names):
-                    p = os.path.join(top, n)
-                    z.write(p, os.path.relpath(p, d).replace(os.sep, "/"))
-    return Reply(200, "application/zip", buf.getvalue())
+    folders = sorted(f for f in os.listdir(d) if os.path.isdir(os.path.join(d, f)))
+    return Reply(200, "application/zip", zip_folders(d, folders))
 
 
 def handle(path, query, content, base):

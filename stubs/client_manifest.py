@@ -11,12 +11,10 @@ The served manifest adds base_url (<request base>/client) and per add-on url "ad
 (relative to base_url), sha256 and size. It is signed (served at .sig too).
 """
 import hashlib
-import io
 import json
 import os
-import zipfile
 
-from common import Reply, json_reply
+from common import Reply, json_reply, zip_folders
 
 PREFIX = "/client/addons/"
 
@@ -25,28 +23,13 @@ def _root(content):
     return os.path.join(content, "manifest")
 
 
-def _zip(folder, name):
-    """The add-on folder as zip bytes: entries <name>/<rel> in sorted order, fixed dates."""
-    buf = io.BytesIO()
-    with zipfile.ZipFile(buf, "w", zipfile.ZIP_DEFLATED) as z:
-        for dirpath, dirs, files in os.walk(folder):
-            dirs.sort()
-            for f in sorted(files):
-                full = os.path.join(dirpath, f)
-                rel = os.path.relpath(full, folder).replace(os.sep, "/")
-                info = zipfile.ZipInfo(name + "/" + rel, (1980, 1, 1, 0, 0, 0))
-                info.compress_type = zipfile.ZIP_DEFLATED
-                z.writestr(info, open(full, "rb").read())
-    return buf.getvalue()
-
-
 def manifest(content, base):
     src = json.load(open(os.path.join(_root(content), "manifest.json"), encoding="utf-8"))
     out = {k: v for k, v in src.items() if k != "addons"}
     out["base_url"] = base + "/client"
     out["addons"] = []
     for a in src.get("addons", []):
-        data = _zip(os.path.join(_root(content), "addons", a["name"]), a["name"])
+        data = zip_folders(os.path.join(_root(content), "addons"), [a["name"]])
         entry = dict(a)
         entry.update(url="addons/%s-%s.zip" % (a["name"], a["version"]),
                      sha256=hashlib.sha256(data).hexdigest(), size=len(data))
@@ -64,7 +47,7 @@ def handle(path, query, content, base):
         src = json.load(open(os.path.join(_root(content), "manifest.json"), encoding="utf-8"))
         for a in src.get("addons", []):
             if stem == "%s-%s" % (a["name"], a["version"]):
-                return Reply(200, "application/zip", _zip(os.path.join(_root(content), "addons", a["name"]), a["name"]))
+                return Reply(200, "application/zip", zip_folders(os.path.join(_root(content), "addons"), [a["name"]]))
     return None
 
 
