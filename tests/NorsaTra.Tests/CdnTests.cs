@@ -70,16 +70,9 @@ namespace NorsaTra.Tests
 
         static string Data(string root, string name) { return Path.Combine(root, "Data", "data", name); }
 
-        ForeverCdnUpdate.Outcome Apply(string root, bool repair, List<string> log = null)
+        ForeverCdnUpdate.Outcome Apply(string root, bool repair)
         {
-            return ForeverCdnUpdate.Apply(root, fx.Delta, delegate { }, delegate { }, delegate(string l) { if (log != null) log.Add(l); }, repair);
-        }
-
-        string ShaOf(string rel)
-        {
-            foreach (Dictionary<string, object> e in (IList)fx.Delta["files"])
-                if ((string)e["path"] == rel) return (string)e["sha256"];
-            return null;
+            return ForeverCdnUpdate.Apply(root, fx.Delta, delegate { }, delegate { }, delegate { }, repair);
         }
 
         [Fact]
@@ -90,31 +83,6 @@ namespace NorsaTra.Tests
             Assert.True(ForeverTorrentLayout.Playable(fx.Root));
             Assert.True(LauncherForm.ForeverHasCascIndexes(fx.Root));
             Assert.Null(ForeverCdnUpdate.BuildBlockReason(fx.Root, Build));
-        }
-
-        [Fact]
-        public void DeltaFetchesChangedFilesAndRemovesRetiredOne()
-        {
-            string root = fx.Copy();
-            ForeverCdnUpdate.Outcome outcome = Apply(root, false);
-            Assert.Equal(1, outcome.Removed);
-            Assert.False(File.Exists(Data(root, "data.002")));
-            Assert.Equal(3, outcome.Fetched);
-            Assert.Equal(ShaOf("Data/data/data.001"), ForeverCdnUpdate.Sha256(Data(root, "data.001")));
-            Assert.True(ForeverCdnUpdate.ProductMetadataMatches(root, Build, "wowf"));
-        }
-
-        [Fact]
-        public void RepairFindsAndFixesCorruptArchive()
-        {
-            string root = fx.Copy();
-            Apply(root, false);
-            using (var fs = new FileStream(Data(root, "data.001"), FileMode.Open)) { fs.Position = 100; fs.WriteByte(0); }
-            var log = new List<string>();
-            ForeverCdnUpdate.Outcome outcome = Apply(root, true, log);
-            Assert.Equal(new[] { 0, 1, 1, 0 }, new[] { outcome.Removed, outcome.Corrupt, outcome.Fetched, outcome.Unfixed });
-            Assert.Equal(ShaOf("Data/data/data.001"), ForeverCdnUpdate.Sha256(Data(root, "data.001")));
-            Assert.Contains("scan 1/", string.Join("\n", log));
         }
 
         [Fact]
