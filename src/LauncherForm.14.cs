@@ -37,7 +37,8 @@ namespace NorsaTra
         /// <summary>
         /// Install / Update (launch false) and Play (launch true) run the same sync; the flag only
         /// adds the realm probe and the start. Guards and worker shape follow RunForeverCheck:
-        /// checks with message boxes here, the work on a pool thread, Busy cleared in finally.
+        /// checks with message boxes here, then the folder is remembered and saved, the work on a
+        /// pool thread, Busy cleared and the add-on list redrawn in finally.
         /// </summary>
         private void RunSync(bool launch)
         {
@@ -53,6 +54,8 @@ namespace NorsaTra
                 MessageBox.Show(this, T["err_forever_shared"], T["title"], MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
+            RememberCurrentPath();
+            SaveState();
             Xfer.Reset();
             SetBusy(true);
             SetProgress(0);
@@ -130,7 +133,7 @@ namespace NorsaTra
                         MessageBox.Show(this, msg, T["title"], MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     }));
                 } finally {
-                    SetBusy(false);
+                    BeginInvoke(new Action(delegate { SetBusy(false); ResetAddonProfileCatalog(); }));
                 }
             });
         }

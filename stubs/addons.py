@@ -65,7 +65,7 @@ def catalog(content, q):
         items = [it for it in items if it["category"] and str(_cat_id(it["category"])) == q["categoryId"]]
     items.sort(key=lambda it: it["title"].lower())
     index, limit = int(q.get("index", 0)), int(q.get("limit", 40))
-    return {"source": "stand-in", "total": len(items),
+    return {"source": "curseforge", "total": len(items),
             "categories": [{"id": _cat_id(s), "slug": s, "name": n} for s, n in sorted(cats.items(), key=lambda c: c[1])],
             "items": items[index:index + limit]}
 

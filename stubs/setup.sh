@@ -3,6 +3,9 @@
 # and its built-in config at 127.0.0.1, makes a local certificate authority and a server
 # certificate for those names in /var/lib/norsatra-stubs, and installs the authority so Mono
 # trusts it (update-ca-certificates; Debian's ca-certificates-mono hook syncs Mono's store).
+# It also creates the Run key that every Windows has (HKCU\Software\Microsoft\Windows\CurrentVersion\Run)
+# in Mono's registry of the user who runs the launcher (sudo's caller, else root), where
+# "Start with Windows" writes its value.
 set -e
 HOSTS="play.realm-portal.example wow.portal.example wow.norsatra.example wow.norsatra.online
 wow.launcher.example wow.server.example wow.game-portal.example downloads.example"
@@ -34,4 +37,8 @@ if ! cmp -s ca.crt /usr/local/share/ca-certificates/norsatra-stubs.crt; then
     cp ca.crt /usr/local/share/ca-certificates/norsatra-stubs.crt
     update-ca-certificates >/dev/null
 fi
-echo "stand-in setup done: hosts -> 127.0.0.1, CA $PKI/ca.crt trusted"
+USER_NAME=${SUDO_USER:-$(id -un)}
+RUN_KEY=$(getent passwd "$USER_NAME" | cut -d: -f6)/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run
+mkdir -p "$RUN_KEY"
+chown -R "$USER_NAME:" "${RUN_KEY%/registry/*}"
+echo "stand-in setup done: hosts -> 127.0.0.1, CA $PKI/ca.crt trusted, Run key in $RUN_KEY"

@@ -76,7 +76,7 @@ namespace NorsaTra.Tests
             return Ui.Get<SmoothScrollPanel>(f, "AddonRows").Surface.Controls.OfType<CatalogRow>().ToList();
         }
 
-        static CatalogRow Row(LauncherForm f, string title)
+        internal static CatalogRow Row(LauncherForm f, string title)
         {
             return Rows(f).Single(r => Ui.Get<Label>(r, "LblTitle").Text == title);
         }
@@ -103,6 +103,7 @@ namespace NorsaTra.Tests
             {
                 LoadFirstPage(f);
                 Assert.Equal(40, Catalog(f).Count);
+                Assert.StartsWith(string.Format(T(f, "addons_cf_count_forever"), 44), Ui.Get<Label>(f, "LblAddonsPath").Text);
                 var cats = Ui.Get<ComboBox>(f, "CmbAddonCat");
                 Assert.Equal(new[] { T(f, "addon_cat_all"), "Bags", "Interface", "Map" }, cats.Items.Cast<string>());
                 Assert.Equal(40, Rows(f).Count);

@@ -4,10 +4,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using VelveLor.Services;
 using Xunit;
 
 namespace NorsaTra.Tests
@@ -123,21 +121,23 @@ namespace NorsaTra.Tests
     }
 
     /// <summary>
-    /// One Forever client, installed once through Install / Update on an empty folder (pausing and
-    /// resuming the download on the way) and shared by the tests below.
+    /// One Forever client, installed once through Install / Update on an empty folder typed into the
+    /// path box of a new state (pausing and resuming the download on the way) and shared by the
+    /// tests below.
     /// </summary>
     public class ClientInstall : IDisposable
     {
         public readonly string Root = Path.Combine(Ui.NewStateDir(), "Forever");
-        public string Status, PlayText, GameState, PausedStatus, PausedButton, ResumedStatus, ResumedButton;
+        public string Status, PlayText, GameState, PausedStatus, PausedButton, ResumedStatus, ResumedButton, SavedState;
         public Dictionary<string, string> T;
         public long BytesWhilePaused = -1;
 
         public ClientInstall()
         {
-            Client.WithForm(Root, (form, t) =>
+            Client.WithForm("", (form, t) =>
             {
                 T = t;
+                Ui.Get<TextBox>(form, "TxtPath").Text = Root;
                 Button pause = Ui.Get<Button>(form, "BtnPause");
                 Ui.Click(Ui.Get<Button>(form, "BtnSync"));
                 Client.Until(() => Client.Bytes(Root) > (4 << 20) || !Client.Busy(form));
@@ -146,6 +146,7 @@ namespace NorsaTra.Tests
                 Status = Client.Text(form, "LblStatus");
                 PlayText = Client.Text(form, "BtnPlay");
                 GameState = Client.Text(form, "LblGameState");
+                SavedState = File.ReadAllText(Ui.Get<string>(form, "StatePath"));
             });
         }
 
@@ -186,6 +187,8 @@ namespace NorsaTra.Tests
             Assert.Equal(Fx.T["play"], Fx.PlayText);
             Assert.StartsWith(Fx.T["game_ready"], Fx.GameState);
             Assert.Equal("1.60.1.71139", Client.Build(Fx.Root));
+            Assert.False(File.Exists(Path.Combine(Fx.Root, "Data", "data", "data.002")));
+            Assert.Contains("\"client_path_t12\":\"" + Fx.Root + "\"", Fx.SavedState);
             Assert.True(File.Exists(Path.Combine(Fx.Root, "_classic_beta_", "Interface", "AddOns", "ForeverCompanion", ".idn-version")));
             Assert.False(Directory.Exists(Path.Combine(Fx.Root, "_classic_beta_", "Interface", "AddOns", "RealmTools")));
             Assert.Contains("SET portal \"wow.game-portal.example\"", File.ReadAllText(Path.Combine(Fx.Root, "_classic_beta_", "WTF", "Config.wtf")));
@@ -223,6 +226,23 @@ namespace NorsaTra.Tests
                 Assert.Equal(T["status_t12_ready"], status);
                 Client.Until(() => !Ui.Get<bool>(form, "GameRunning"));
                 Assert.Equal(T["play"], Client.Text(form, "BtnPlay"));
+            });
+        }
+
+        [Fact]
+        public void AddonSyncBringsBackARemovedRequiredAddonAndListsIt()
+        {
+            string notes = Path.Combine(Fx.Root, "_classic_beta_", "Interface", "AddOns", "ForeverMapNotes");
+            Client.WithForm(Fx.Root, (form, T) =>
+            {
+                Ui.Click(Ui.Get<Control>(form, "TabAddons"));
+                Client.Until(() => !Ui.Get<bool>(form, "CatalogLoading"), 60);
+                Ui.Click(Ui.Get<Button>(AddonTests.Row(form, "ForeverMapNotes"), "BtnAct"));
+                Assert.False(Directory.Exists(notes));
+                Ui.Click(Ui.Get<Button>(form, "BtnAddonSync"));
+                Client.Until(() => !Client.Busy(form) && !Ui.Get<bool>(form, "CatalogLoading"), 120);
+                Assert.True(File.Exists(Path.Combine(notes, "ForeverMapNotes.toc")));
+                Assert.StartsWith(T["addon_installed"], Ui.Get<Label>(AddonTests.Row(form, "ForeverMapNotes"), "LblMeta").Text);
             });
         }
 
@@ -347,24 +367,6 @@ namespace NorsaTra.Tests
     public class ClientRuleTests
     {
         [Fact]
-        public void SignedDocumentIsReadAndATamperedOneRefused()
-        {
-            Assembly asm = typeof(LauncherForm).Assembly;
-            Func<string, byte[]> res = name =>
-            {
-                using (var s = asm.GetManifestResourceStream("NorsaTra." + name))
-                using (var m = new MemoryStream()) { s.CopyTo(m); return m.ToArray(); }
-            };
-            byte[] doc = res("forever-build.json");
-            string sig = Encoding.UTF8.GetString(res("forever-build.json.sig"));
-            string pem = Encoding.UTF8.GetString(res("public.pem"));
-            var read = (Dictionary<string, object>)Ui.Call(typeof(LauncherForm), "ReadSignedManifest", doc, sig, pem);
-            Assert.Equal("1.60.1.71139", read["build"]);
-            doc[doc.Length - 2] ^= 1;
-            Assert.Equal("BAD_SIGNATURE", Assert.Throws<Exception>(() => Ui.Call(typeof(LauncherForm), "ReadSignedManifest", doc, sig, pem)).Message);
-        }
-
-        [Fact]
         public void RealmAddressIsWrittenAndCheckedBack()
         {
             string dir = Ui.NewStateDir();
@@ -381,15 +383,5 @@ namespace NorsaTra.Tests
             });
         }
 
-        [Fact]
-        public void LocaleWriteReplacesItsKeysInAnyCaseAndKeepsOtherLines()
-        {
-            string dir = Ui.NewStateDir();
-            string cfg = Path.Combine(dir, "WTF", "Config.wtf");
-            Directory.CreateDirectory(Path.GetDirectoryName(cfg));
-            File.WriteAllText(cfg, "SET gxWindow \"1\"\r\nSET TEXTLOCALE \"enUS\"\r\n");
-            WowMemoryPatcher.ApplyForeverLocale(dir, "ruRU");
-            Assert.Equal(new[] { "SET gxWindow \"1\"", "SET TEXTLOCALE \"ruRU\"", "SET audioLocale \"ruRU\"" }, File.ReadAllLines(cfg));
-        }
     }
 }

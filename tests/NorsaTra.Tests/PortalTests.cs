@@ -214,7 +214,6 @@ namespace NorsaTra.Tests
         public void AutostartToggleWritesAndRemovesTheRunValue()
         {
             const string run = @"Software\Microsoft\Windows\CurrentVersion\Run";
-            Microsoft.Win32.Registry.CurrentUser.CreateSubKey(run).Dispose();
             Ui.Sta(() =>
             {
                 using (var form = Open(null))
