@@ -72,16 +72,9 @@ namespace NorsaTra
                         SetProgress(100);
                         return;
                     }
-                    if (IsWowBRunning() || ForeverExeRunning())
-                        throw new Exception(T["err_forever_build_open"]);
-                    RefreshForeverProfileForOperation();
-                    if (!ForeverProfileOnline)
-                        throw new Exception(T["err_forever_profile_unavailable"]);
-                    if (ChoosePackageLocale(ForeverProfile, true) == null) {
-                        SetStatus(T["status_cancelled"]);
+                    ForeverBuildProfile profile = ForeverOperationProfile();
+                    if (profile == null)
                         return;
-                    }
-                    ForeverBuildProfile profile = ForeverProfile.ForLocale(ForeverLocale);
                     SetStatus(T["status_syncing"]);
                     // A folder without index data gets the base install first; its returned root
                     // is used by every later step.
@@ -136,6 +129,25 @@ namespace NorsaTra
                     BeginInvoke(new Action(delegate { SetBusy(false); ResetAddonProfileCatalog(); }));
                 }
             });
+        }
+
+        /// <summary>
+        /// Worker-side start shared by RunSync and RunForeverCheck: refuses while the game runs,
+        /// refreshes the build profile and asks for the package locale. Returns the profile for
+        /// that locale, or null with status_cancelled shown when the choice is cancelled.
+        /// </summary>
+        private ForeverBuildProfile ForeverOperationProfile()
+        {
+            if (IsWowBRunning() || ForeverExeRunning())
+                throw new Exception(T["err_forever_build_open"]);
+            RefreshForeverProfileForOperation();
+            if (!ForeverProfileOnline)
+                throw new Exception(T["err_forever_profile_unavailable"]);
+            if (ChoosePackageLocale(ForeverProfile, true) == null) {
+                SetStatus(T["status_cancelled"]);
+                return null;
+            }
+            return ForeverProfile.ForLocale(ForeverLocale);
         }
 
         /// <summary>

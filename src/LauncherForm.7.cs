@@ -811,19 +811,12 @@ namespace NorsaTra
             SetStatus(T["status_forever_check"]);
             ThreadPool.QueueUserWorkItem(delegate {
                 try {
-                    if (IsWowBRunning() || ForeverExeRunning())
-                        throw new Exception(T["err_forever_build_open"]);
-                    RefreshForeverProfileForOperation();
-                    if (!ForeverProfileOnline)
-                        throw new Exception(T["err_forever_profile_unavailable"]);
-                    // A null locale result ends the worker with a cancelled status and no error
-                    // box.
-                    if (ChoosePackageLocale(ForeverProfile, true) == null) {
-                        SetStatus(T["status_cancelled"]);
+                    // A null profile (locale choice cancelled) ends the worker with a cancelled
+                    // status and no error box.
+                    ForeverBuildProfile profile = ForeverOperationProfile();
+                    if (profile == null)
                         return;
-                    }
                     SetStatus(T["status_forever_check"]);
-                    ForeverBuildProfile profile = ForeverProfile.ForLocale(ForeverLocale);
                     Dictionary<string, object> payload = LoadForeverPayload(false, profile);
                     // If an earlier run marked the indexes failed, the cached indexes are cleared
                     // before Apply runs.
