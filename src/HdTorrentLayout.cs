@@ -229,7 +229,7 @@ namespace NorsaTra
             try
             {
                 // A drive root such as C:\ has no parent, so no sibling control file can exist.
-                string parent = Path.GetDirectoryName(clientRoot);
+                string parent = Path.GetDirectoryName(clientRoot.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
                 if (string.IsNullOrEmpty(parent)) return false;
                 // Trailing separators are trimmed first, so "D:\dl\game\" yields the leaf "game"
                 // rather than an empty name.
@@ -256,9 +256,9 @@ namespace NorsaTra
                 if (!string.IsNullOrEmpty(clientRoot) && Directory.Exists(clientRoot))
                     foreach (string f in Directory.EnumerateFiles(clientRoot, "*.aria2", SearchOption.AllDirectories))
                         try { File.Delete(f); } catch { }
-                // A null root gives a null parent here and the method returns before the sibling
+                // A null root throws here and the outer catch ends the method before the sibling
                 // step.
-                string parent = Path.GetDirectoryName(clientRoot);
+                string parent = Path.GetDirectoryName(clientRoot.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
                 if (string.IsNullOrEmpty(parent)) return;
                 string folder = Path.GetFileName(
                     clientRoot.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));

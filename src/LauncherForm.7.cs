@@ -383,7 +383,7 @@ namespace NorsaTra
                     string fileSnap = torrentFile;
                     Action<long, long> onTorrent = delegate(long got, long total) {
                         Xfer.WaitIfPaused();
-                        ReportTransfer(T["status_torrent_dl"], got, total > 0 ? total : got, torrentMeter, true);
+                        ReportTransfer(T["status_torrent_dl"], got, total > 0 ? total : got, torrentMeter, false);
                     };
                     DownloadFile(urlSnap, fileSnap, onTorrent);
                     useTorrentFile = UsableTorrentFile(torrentFile);

@@ -675,7 +675,7 @@ namespace NorsaTra
         /// <summary>
         /// Does nothing unless the HD marker exists, so a d3d9.dll the launcher did not install is
         /// never renamed. After the HD DLL is disabled, the user's backed-up d3d9.dll is moved
-        /// back, but only if nothing has taken the live name.
+        /// back, but only if nothing has taken the live name, and the marker is removed.
         /// </summary>
         private static void DisableHdGraphicsFiles(string wowRoot)
         {
@@ -685,6 +685,7 @@ namespace NorsaTra
             string userBak = Path.Combine(wowRoot, "d3d9.dll.userbak");
             string liveBak = Path.Combine(wowRoot, "d3d9.dll");
             if (File.Exists(userBak) && !File.Exists(liveBak)) File.Move(userBak, liveBak);
+            TryDeleteFile(Path.Combine(wowRoot, ".idn-hd-graphics"));
         }
 
         /// <summary>

@@ -477,11 +477,12 @@ namespace NorsaTra
             {
                 resp = (HttpWebResponse)req.GetResponse();
             }
-            catch (System.Net.WebException)
+            catch (System.Net.WebException ex)
             {
                 // If the ranged request fails, the partial file is dropped and one full request is
-                // sent. Errors from that fresh request propagate.
-                if (existing <= 0)
+                // sent. Errors from that fresh request propagate. A drop (IsTransportDrop) is
+                // rethrown instead, so DownloadFile keeps the partial file and resumes later.
+                if (existing <= 0 || IsTransportDrop(ex))
                     throw;
                 try { File.Delete(tmp); } catch { }
                 existing = 0;
@@ -499,8 +500,9 @@ namespace NorsaTra
             try { req.Timeout = System.Threading.Timeout.Infinite; } catch { }
             using (resp)
             using (var stream = resp.GetResponseStream())
-            using (var fs = new FileStream(tmp, existing > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None))
+            using (var fs = new FileStream(tmp, existing > 0 ? FileMode.OpenOrCreate : FileMode.Create, FileAccess.Write, FileShare.None))
             {
+                fs.Seek(0, SeekOrigin.End);
                 try
                 {
                     if (stream != null)

@@ -785,9 +785,9 @@ namespace NorsaTra
                         // The profile is narrowed to the chosen locale before anything is
                         // downloaded.
                         profile = profile.ForLocale(locale);
-                        // Only a folder without indexes gets the CDN sync; its returned root is
-                        // used by every later step.
-                        if (!ForeverHasCascIndexes(testRoot)) testRoot = SyncForeverCdn(testRoot, profile);
+                        // Only a folder without indexes, or with a base install left unfinished,
+                        // gets the CDN sync; its returned root is used by every later step.
+                        if (!ForeverHasCascIndexes(testRoot) || File.Exists(Path.Combine(testRoot, "Data", "data", "cdn-install.state"))) testRoot = SyncForeverCdn(testRoot, profile);
                         SyncForeverBuild(testRoot, false, profile);
                         var testInstall = ResolveForeverBeta(testRoot);
                         // An unresolved install aborts through the catch below with the build

@@ -660,8 +660,8 @@ namespace NorsaTra
 
         public void SetEmpty(string text)
         {
-            // Clears every child from the Surface and shows one muted label instead.
-            Surface.Controls.Clear();
+            // Disposes every child of the Surface and shows one muted label instead.
+            while (Surface.Controls.Count > 0) Surface.Controls[0].Dispose();
             System.Windows.Forms.Label none = new System.Windows.Forms.Label();
             none.Text = text ?? "";
             none.ForeColor = System.Drawing.Color.FromArgb(170, 160, 148);
@@ -676,9 +676,9 @@ namespace NorsaTra
 
         public void SetItems(System.Collections.Generic.List<FeedItem> items, System.Action<FeedItem> openReader, string readLabel)
         {
-            // Clears old children and scrolls to the top before building. An empty or null list
+            // Disposes old children and scrolls to the top before building. An empty or null list
             // falls back to a blank empty label.
-            Surface.Controls.Clear();
+            while (Surface.Controls.Count > 0) Surface.Controls[0].Dispose();
             ResetScroll();
             if (items == null || items.Count == 0) { SetEmpty(""); return; }
             int y = 0;

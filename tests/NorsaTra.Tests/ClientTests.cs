@@ -383,5 +383,28 @@ namespace NorsaTra.Tests
             });
         }
 
+        [Fact]
+        public void InstallCutOffAfterTheIndexesResumesOnTheNextInstall()
+        {
+            string root = Path.Combine(Ui.NewStateDir(), "Forever");
+            string served = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(served, "stubs", "server.py"))) served = Path.GetDirectoryName(served);
+            served = Path.Combine(served, "stubs", "content", "client");
+            string away = Path.Combine(served, "data.002"), file = Path.Combine(served, "base", "Data", "data", "data.002");
+            Client.WithForm(root, (form, T) =>
+            {
+                Ui.Click(Ui.Get<Button>(form, "BtnSync"));
+                Client.Until(() => Client.Bytes(root) > (4 << 20));
+                File.Move(file, away);
+                try { Client.Until(() => !Client.Busy(form), 900); }
+                finally { File.Move(away, file); }
+                Assert.True(File.Exists(Path.Combine(root, "Data", "data", "cdn-install.state")));
+                Ui.Click(Ui.Get<Button>(form, "BtnSync"));
+                Client.Until(() => !Client.Busy(form), 900);
+                Assert.Equal(T["status_t12_ready"], Client.Text(form, "LblStatus"));
+            });
+            Assert.Equal("1.60.1.71139", Client.Build(root));
+        }
+
     }
 }

@@ -159,6 +159,11 @@ namespace NorsaTra.Tests
                     Assert.Equal("Світ відкрито", Text(reader, "LblTitle"));
                     Assert.Contains("Приходьте.", Text(reader, "LblBody"));
                     Assert.Equal(T(form)["btn_close"], Text(reader, "BtnClose"));
+
+                    // A refresh disposes the cards it replaces.
+                    Ui.Call(form, "RefreshPortalFeeds");
+                    Pump(() => !Cards(form, "FeedEvents").Contains(news[0]));
+                    Assert.All(news, c => Assert.True(c.IsDisposed));
                 }
             });
         }
