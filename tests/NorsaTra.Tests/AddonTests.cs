@@ -207,9 +207,7 @@ namespace NorsaTra.Tests
         [Fact]
         public void OpenFolderOpensTheAddOnsFolderOrSaysWhyNot()
         {
-            string bin = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(bin, "stubs", "bin", "xdg-open"))) bin = Path.GetDirectoryName(bin);
-            bin = Path.Combine(bin, "stubs", "bin");
+            string bin = Path.Combine(Ui.Stubs, "bin");
             string path = Environment.GetEnvironmentVariable("PATH");
             if (!path.StartsWith(bin)) Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
             string log = Environment.GetEnvironmentVariable("NORSATRA_BROWSER_LOG") ?? "/tmp/xdg-open.log";

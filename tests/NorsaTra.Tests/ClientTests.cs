@@ -387,9 +387,7 @@ namespace NorsaTra.Tests
         public void InstallCutOffAfterTheIndexesResumesOnTheNextInstall()
         {
             string root = Path.Combine(Ui.NewStateDir(), "Forever");
-            string served = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(served, "stubs", "server.py"))) served = Path.GetDirectoryName(served);
-            served = Path.Combine(served, "stubs", "content", "client");
+            string served = Path.Combine(Ui.Stubs, "content", "client");
             string away = Path.Combine(served, "data.002"), file = Path.Combine(served, "base", "Data", "data", "data.002");
             Client.WithForm(root, (form, T) =>
             {

@@ -21,13 +21,11 @@ namespace NorsaTra.Tests
     {
         public sealed class Portal : IDisposable
         {
-            public readonly string Content = Ui.NewStateDir(), Root, Url;
+            public readonly string Content = Ui.NewStateDir(), Url;
             readonly Process server;
 
             public Portal()
             {
-                Root = AppDomain.CurrentDomain.BaseDirectory;
-                while (!File.Exists(Path.Combine(Root, "stubs", "server.py"))) Root = Path.GetDirectoryName(Root);
                 int port = FreePort();
                 Url = "https://localhost:" + port;
                 Put("changelog/en/a.json", "{\"date\":\"2025-06-02\",\"kind\":\"fix\",\"title\":\"Quest fixes\",\"body\":\"<p>Fixed.</p><p>More.</p>\"}");
@@ -39,7 +37,7 @@ namespace NorsaTra.Tests
                 using (var png = new Bitmap(64, 36)) png.Save(Path.Combine(Content, "portal", "images", "launch.png"), ImageFormat.Png);
                 server = Process.Start(new ProcessStartInfo("python3", string.Format(
                     "\"{0}\" --content \"{1}\" --https-port {2} --http-port {3} --realm-port {4}",
-                    Path.Combine(Root, "stubs", "server.py"), Content, port, FreePort(), FreePort())) { UseShellExecute = false });
+                    Path.Combine(Ui.Stubs, "server.py"), Content, port, FreePort(), FreePort())) { UseShellExecute = false });
                 for (int i = 0; i < 100; i++)
                 {
                     try { new TcpClient("127.0.0.1", port).Close(); return; }
@@ -171,7 +169,7 @@ namespace NorsaTra.Tests
         [Fact]
         public void PortalLinksOpenTheirAddressesInTheBrowser()
         {
-            string bin = Path.Combine(portal.Root, "stubs", "bin");
+            string bin = Path.Combine(Ui.Stubs, "bin");
             string path = Environment.GetEnvironmentVariable("PATH");
             if (!path.StartsWith(bin)) Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
             string log = Environment.GetEnvironmentVariable("NORSATRA_BROWSER_LOG") ?? "/tmp/xdg-open.log";

@@ -25,6 +25,17 @@ namespace NorsaTra.Tests
             if (error != null) throw new Exception(error.Message, error);
         }
 
+        /// <summary>The repository's stubs folder, found upwards from the test binaries.</summary>
+        public static string Stubs
+        {
+            get
+            {
+                string dir = AppDomain.CurrentDomain.BaseDirectory;
+                while (!File.Exists(Path.Combine(dir, "stubs", "server.py"))) dir = Path.GetDirectoryName(dir);
+                return Path.Combine(dir, "stubs");
+            }
+        }
+
         public static string NewStateDir()
         {
             string dir = Path.Combine(Path.GetTempPath(), "norsatra-test-" + Guid.NewGuid().ToString("N"));
