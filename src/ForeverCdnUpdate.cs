@@ -125,13 +125,19 @@ namespace NorsaTra
             ClearCachedIndexes(root, true);
         }
 
+        /// <summary>A base install has started in root and not finished (cdn-install.state is there).</summary>
+        public static bool BaseInstallUnfinished(string root)
+        {
+            return File.Exists(Path.Combine(root, "Data", "data", "cdn-install.state"));
+        }
+
         /// <summary>
         /// Null when the install is usable at build; else a short reason: an unfinished base
         /// install, no index data, or a missing or other-build _forever_\Wow.exe.
         /// </summary>
         public static string BuildBlockReason(string root, string build)
         {
-            if (File.Exists(Path.Combine(root, "Data", "data", "cdn-install.state"))) return "base install unfinished";
+            if (BaseInstallUnfinished(root)) return "base install unfinished";
             if (!LauncherForm.ForeverHasCascIndexes(root)) return "no data.000 or index in Data/data";
             string exe = Path.Combine(root, "_forever_", "Wow.exe");
             if (!File.Exists(exe)) return "_forever_/Wow.exe missing";

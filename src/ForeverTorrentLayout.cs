@@ -46,7 +46,7 @@ namespace NorsaTra
             return LauncherForm.ForeverHasCascIndexes(root)
                 && File.Exists(Path.Combine(root, ".build.info"))
                 && File.Exists(Path.Combine(root, "_forever_", "Wow.exe"))
-                && !File.Exists(Path.Combine(root, "Data", "data", "cdn-install.state"));
+                && !ForeverCdnUpdate.BaseInstallUnfinished(root);
         }
 
         /// <summary>

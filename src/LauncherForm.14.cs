@@ -78,7 +78,7 @@ namespace NorsaTra
                     SetStatus(T["status_syncing"]);
                     // A folder without index data, or with a base install left unfinished, gets
                     // the base install first; its returned root is used by every later step.
-                    if (!ForeverHasCascIndexes(product) || File.Exists(Path.Combine(product, "Data", "data", "cdn-install.state")))
+                    if (!ForeverHasCascIndexes(product) || ForeverCdnUpdate.BaseInstallUnfinished(product))
                         product = SyncForeverCdn(product, profile);
                     SyncForeverBuild(product, false, profile);
                     string beta = ResolveForeverBeta(product);

@@ -787,7 +787,7 @@ namespace NorsaTra
                         profile = profile.ForLocale(locale);
                         // Only a folder without indexes, or with a base install left unfinished,
                         // gets the CDN sync; its returned root is used by every later step.
-                        if (!ForeverHasCascIndexes(testRoot) || File.Exists(Path.Combine(testRoot, "Data", "data", "cdn-install.state"))) testRoot = SyncForeverCdn(testRoot, profile);
+                        if (!ForeverHasCascIndexes(testRoot) || ForeverCdnUpdate.BaseInstallUnfinished(testRoot)) testRoot = SyncForeverCdn(testRoot, profile);
                         SyncForeverBuild(testRoot, false, profile);
                         var testInstall = ResolveForeverBeta(testRoot);
                         // An unresolved install aborts through the catch below with the build
