@@ -36,517 +36,517 @@ namespace NorsaTra
             // before the first CloneI18n call, and a second English batch is added only after all
             // three calls. It ends with the widest key set here, because it alone holds the stat_
             // keys.
-            var e = new Dictionary<string, string>();
+            var en = new Dictionary<string, string>();
             // Indexer assignment adds a missing key or replaces an existing value and never throws
             // on a repeat, unlike Add. Reordering or duplicating lines therefore changes only
             // which text wins. This title has no placeholders and is used as written.
-            e["title"] = "NorsaTra Launcher";
+            en["title"] = "NorsaTra Launcher";
             // The client_path family holds one folder prompt per client channel: the generic
             // prompt plus stock, HD and t12. Every translation overrides all four. A key that a
             // language block does not assign keeps the value CloneI18n gave it.
-            e["client_path"] = "Game folder (Wow.exe or empty install dir)";
-            e["client_path_stock"] = "Stock client folder (separate from HD)";
-            e["client_path_hd"] = "HD client folder (separate from stock)";
-            e["client_path_t12"] = "Empty folder, or an existing Forever folder";
+            en["client_path"] = "Game folder (Wow.exe or empty install dir)";
+            en["client_path_stock"] = "Stock client folder (separate from HD)";
+            en["client_path_hd"] = "HD client folder (separate from stock)";
+            en["client_path_t12"] = "Empty folder, or an existing Forever folder";
             // Channel captions. channel_stock includes the download size as plain text, so a new
             // size means editing this string in all four languages. channel_t12 is the same word
             // in every language.
-            e["channel_label"] = "Client type";
-            e["channel_stock"] = "Stock 3.3.5a (~23 GB CDN)";
-            e["channel_hd"] = "HD models & textures";
-            e["channel_t12"] = "Forever";
+            en["channel_label"] = "Client type";
+            en["channel_stock"] = "Stock 3.3.5a (~23 GB CDN)";
+            en["channel_hd"] = "HD models & textures";
+            en["channel_t12"] = "Forever";
             // Idle hint for the t12 channel. It describes two outcomes: an empty folder gets the
             // full client and then the current update, while a folder that already holds the game
             // gets only the update. It has no placeholders.
-            e["status_idle_t12"] = "An empty folder downloads the full Forever client, then the current update. A folder that already has the game only gets the update.";
-            e["status_t12_ready"] = "Forever client ready. Login with the same email and password as the website.";
+            en["status_idle_t12"] = "An empty folder downloads the full Forever client, then the current update. A folder that already has the game only gets the update.";
+            en["status_t12_ready"] = "Forever client ready. Login with the same email and password as the website.";
             // Takes one argument, {0}, placed right after the word portal. The translations keep
             // {0} but write it as "portal = {0}". With the argument online, the English line reads
             // "Forever portal online. Starting WowB — login = site email + password."
-            e["status_t12_realm_ok"] = "Forever portal {0}. Starting WowB — login = site email + password.";
+            en["status_t12_realm_ok"] = "Forever portal {0}. Starting WowB — login = site email + password.";
             // Offline counterpart of the line above, with the same single {0}. The port number is
             // fixed text inside the sentence, not a placeholder, so no argument changes it.
-            e["status_t12_realm_offline"] = "Forever portal {0}, but bnet :1119 did not answer. Login = site email + password.";
-            e["err_t12_no_exe"] = "The Forever client did not finish downloading. Press Install / Update again.";
+            en["status_t12_realm_offline"] = "Forever portal {0}, but bnet :1119 did not answer. Login = site email + password.";
+            en["err_t12_no_exe"] = "The Forever client did not finish downloading. Press Install / Update again.";
             // The host name in this English sentence is literal text. The Ukrainian, Russian and
             // Portuguese versions do not repeat it and only say that hosts could not be written.
             // No placeholders.
-            e["err_t12_need_burralis"] = "Could not add trinity.actual.battle.net to hosts or trust the Forever certificate. Approve the Windows prompt, then Play again.";
+            en["err_t12_need_burralis"] = "Could not add trinity.actual.battle.net to hosts or trust the Forever certificate. Approve the Windows prompt, then Play again.";
             // Shown when the game process does not stay running after launch. It tells the user to
             // close the game and press Play again; the executable name is literal text.
-            e["err_t12_wow_not_started"] = "WowB.exe did not stay open. Close the game and press Play again.";
+            en["err_t12_wow_not_started"] = "WowB.exe did not stay open. Close the game and press Play again.";
             // Six placeholders, {0} through {5}. A composite format call with fewer than six
             // arguments throws FormatException. Each \n escape is a line feed, so the text has
             // four lines. With arguments A, B, C, D, 12 and 340 it reads "A · B · C", then "D",
             // then "Real players: 12", then "Realm population: 340".
-            e["worlds_realm_line"] = "{0}  ·  {1}  ·  {2}\n{3}\nReal players: {4}\nRealm population: {5}";
+            en["worlds_realm_line"] = "{0}  ·  {1}  ·  {2}\n{3}\nReal players: {4}\nRealm population: {5}";
             // Compact variant with five placeholders, {0} to {4}, on two lines. The population
             // goes after a middle dot on the second line instead of on its own labelled line, and
             // there is no slot for the real-player count.
-            e["worlds_realm_line_total"] = "{0}  ·  {1}  ·  {2}\n{3}  ·  population {4}";
+            en["worlds_realm_line_total"] = "{0}  ·  {1}  ·  {2}\n{3}  ·  population {4}";
             // Same sentence that closes worlds_body and worlds_body_total. A change to this
             // wording means changing all three keys in each language to keep them consistent.
-            e["worlds_pick"] = "Open Settings, pick a client, then Play.";
+            en["worlds_pick"] = "Open Settings, pick a client, then Play.";
             // Short status words. online and offline are lowercase, while the two maintenance
             // texts start with a capital letter. Some strings here are identical in several
             // languages, such as online and offline in Portuguese, and are still set per language.
-            e["status_online_short"] = "online";
-            e["status_offline_short"] = "offline";
-            e["status_maintenance_short"] = "Scheduled maintenance";
-            e["status_maintenance_queued"] = "Maintenance scheduled";
+            en["status_online_short"] = "online";
+            en["status_offline_short"] = "offline";
+            en["status_maintenance_short"] = "Scheduled maintenance";
+            en["status_maintenance_queued"] = "Maintenance scheduled";
             // preparing is lowercase like online and offline, and each translation keeps it
             // lowercase, so it reads the same way in any sentence that uses these short words.
-            e["status_preparing_short"] = "preparing";
+            en["status_preparing_short"] = "preparing";
             // Worgen/Goblin option with its download, install and error texts. The size in the
             // option caption is literal text. The unpublished error names the signed manifest as
             // where the pack must be listed first.
-            e["opt_worgoblin"] = "Worgen / Goblin races (~120 MB extra)";
-            e["status_worgoblin_dl"] = "Downloading Worgen/Goblin pack...";
-            e["status_worgoblin_install"] = "Installing Worgen/Goblin client files...";
-            e["err_worgoblin_unpublished"] = "Worgen/Goblin pack is not in the signed manifest yet.";
+            en["opt_worgoblin"] = "Worgen / Goblin races (~120 MB extra)";
+            en["status_worgoblin_dl"] = "Downloading Worgen/Goblin pack...";
+            en["status_worgoblin_install"] = "Installing Worgen/Goblin client files...";
+            en["err_worgoblin_unpublished"] = "Worgen/Goblin pack is not in the signed manifest yet.";
             // Caption for the button that opens the HD torrent page. The trailing ellipsis in
             // every language marks it as opening something outside the current view.
-            e["btn_hd_torrent"] = "HD torrent page...";
+            en["btn_hd_torrent"] = "HD torrent page...";
             // Pause and resume each have two keys: btn_ for the button caption and status_ for the
             // message after the action. In Ukrainian and Russian the pause button and the paused
             // status use the same word, while English uses Pause and Paused.
-            e["btn_pause"] = "Pause";
-            e["btn_resume"] = "Resume";
-            e["status_paused"] = "Paused";
-            e["status_resumed"] = "Resumed";
+            en["btn_pause"] = "Pause";
+            en["btn_resume"] = "Resume";
+            en["status_paused"] = "Paused";
+            en["status_resumed"] = "Resumed";
             // Cancel message with no placeholder. It is the only download status that states the
             // transfer was stopped on purpose rather than failing.
-            e["status_cancelled"] = "Download cancelled.";
+            en["status_cancelled"] = "Download cancelled.";
             // Torrent engine messages in the order they would appear: setup, start, then a tool
             // download that takes the tool name as its single {0}. With the name N, the last one
             // reads "Downloading tool: N".
-            e["status_aria2_setup"] = "Preparing torrent engine (aria2)...";
-            e["status_aria2_start"] = "Starting torrent engine...";
-            e["status_aria2_dl"] = "Downloading tool: {0}";
+            en["status_aria2_setup"] = "Preparing torrent engine (aria2)...";
+            en["status_aria2_start"] = "Starting torrent engine...";
+            en["status_aria2_dl"] = "Downloading tool: {0}";
             // Metadata phase: one message while the small torrent file loads and one once it has
             // loaded, after which the client files themselves download.
-            e["status_torrent_meta"] = "Downloading torrent metadata...";
-            e["status_torrent_meta_done"] = "Torrent metadata OK — downloading HD client files...";
+            en["status_torrent_meta"] = "Downloading torrent metadata...";
+            en["status_torrent_meta_done"] = "Torrent metadata OK — downloading HD client files...";
             // Fixed caption for the torrent transfer line, with no placeholder. Progress numbers
             // come from the status_dl_stats texts, not from here.
-            e["status_torrent_dl"] = "Torrent: HD client";
+            en["status_torrent_dl"] = "Torrent: HD client";
             // Shown while files already on disk are checked. The text warns that speed stays at 0
             // during this step so the user does not take it for a stall; each translation keeps
             // that warning.
-            e["status_torrent_verify"] = "Checking client files already on disk (speed stays at 0)...";
+            en["status_torrent_verify"] = "Checking client files already on disk (speed stays at 0)...";
             // The torrent error texts all tell the user to keep the client folder, and none take
             // placeholders. This one covers a folder that exists without its resume file.
-            e["err_torrent_control"] = "The client folder is already there, but the resume file is missing. Update the launcher and press Install / Update again. Files are checked in place. Do not delete the folder.";
-            e["err_torrent_meta"] = "The small torrent file did not finish. Press Install / Update again. Do not delete the client folder.";
-            e["err_torrent_rpc"] = "The local download engine did not accept the torrent file. Press Install / Update again. Do not delete the client folder.";
+            en["err_torrent_control"] = "The client folder is already there, but the resume file is missing. Update the launcher and press Install / Update again. Files are checked in place. Do not delete the folder.";
+            en["err_torrent_meta"] = "The small torrent file did not finish. Press Install / Update again. Do not delete the client folder.";
+            en["err_torrent_rpc"] = "The local download engine did not accept the torrent file. Press Install / Update again. Do not delete the client folder.";
             // Reported when the torrent completes but the game executable is not in the folder.
             // The executable name is fixed text, not a placeholder.
-            e["err_torrent_no_wow"] = "Torrent finished but Wow.exe was not found in the folder.";
+            en["err_torrent_no_wow"] = "Torrent finished but Wow.exe was not found in the folder.";
             // Incomplete-download error. It explains that launching a half-downloaded client
             // produces a corrupted-game message, which is why the user is told to wait before
             // pressing Play.
-            e["err_torrent_incomplete"] = "HD download is still incomplete. Press Install / Update and wait until tens of GB finish. Do not press Play early — a half-downloaded client says the game is corrupted.";
+            en["err_torrent_incomplete"] = "HD download is still incomplete. Press Install / Update and wait until tens of GB finish. Do not press Play early — a half-downloaded client says the game is corrupted.";
             // The 15 minutes is wording only. Nothing in this method reads it, so a different
             // stall limit needs this text and its three translations edited by hand.
-            e["err_torrent_stalled"] = "Torrent stalled (no progress for 15 minutes). Check network / try Resume or restart Install.";
+            en["err_torrent_stalled"] = "Torrent stalled (no progress for 15 minutes). Check network / try Resume or restart Install.";
             // HTTP failures are split into a timeout case and a dropped-connection case. Neither
             // takes a placeholder; the wording asks the user to retry and, for repeated drops, to
             // send the error text to support.
-            e["err_http_timeout"] = "Download timed out. Check the connection and retry Install — the HD client is tens of GB.";
-            e["err_http_interrupted"] = "The connection dropped during download. Press Install / Update again to resume. If it happens again, send support the error message.";
+            en["err_http_timeout"] = "Download timed out. Check the connection and retry Install — the HD client is tens of GB.";
+            en["err_http_interrupted"] = "The connection dropped during download. Press Install / Update again to resume. If it happens again, send support the error message.";
             // Takes one argument, {0}, shown in brackets, naming the download being resumed. With
             // the argument X it reads "Link dropped. Resuming the same download (X) — leave the
             // launcher open."
-            e["status_net_retry"] = "Link dropped. Resuming the same download ({0}) — leave the launcher open.";
+            en["status_net_retry"] = "Link dropped. Resuming the same download ({0}) — leave the launcher open.";
             // Captions for the folder picker and the two main action buttons. Many other texts
             // quote the Install / Update and Play captions by name, so renaming a caption leaves
             // those sentences out of step unless they are edited too.
-            e["browse"] = "Browse...";
-            e["sync"] = "Install / Update";
-            e["play"] = "Play";
+            en["browse"] = "Browse...";
+            en["sync"] = "Install / Update";
+            en["play"] = "Play";
             // Generic idle hint plus one per channel. None have placeholders. The HD hint says the
             // torrent download comes first and the launcher's own files and addons after it.
-            e["status_idle"] = "Pick a channel and folder, Install/Update, then Play.";
-            e["status_idle_stock"] = "Stock channel: installs/updates the CDN 3.3.5a client into its own folder.";
-            e["status_idle_hd"] = "HD channel: Install/Update downloads the HD client via torrent, then sets NorsaTra + addons.";
+            en["status_idle"] = "Pick a channel and folder, Install/Update, then Play.";
+            en["status_idle_stock"] = "Stock channel: installs/updates the CDN 3.3.5a client into its own folder.";
+            en["status_idle_hd"] = "HD channel: Install/Update downloads the HD client via torrent, then sets NorsaTra + addons.";
             // Sync progress and success texts with no placeholders. The success text reports game
             // files only; ok_synced further down covers client and addons together.
-            e["status_syncing"] = "Updating...";
-            e["status_client_ok"] = "Game files up to date.";
+            en["status_syncing"] = "Updating...";
+            en["status_client_ok"] = "Game files up to date.";
             // Forever update texts. The 430 MB and 1.2 GB figures are fixed wording.
             // err_forever_build_open covers a running game blocking the replacement of client
             // files.
-            e["status_forever_build"] = "Updating Forever (about 430 MB of changed files), then our files...";
+            en["status_forever_build"] = "Updating Forever (about 430 MB of changed files), then our files...";
             // Progress line for the full Forever download from the publisher CDN. It has no
             // placeholder; size and speed come from the download statistics texts.
-            e["status_forever_cdn"] = "Downloading Forever from Blizzard's CDN...";
-            e["err_forever_build"] = "The Forever client update did not match. Press Install / Update again. Do not delete the folder.";
-            e["err_forever_build_open"] = "Close the Forever game, then press Install / Update so the client can be replaced.";
-            e["err_forever_disk"] = "Not enough free disk space for the Forever update (about 1.2 GB). Free some space and press Install / Update again. Do not delete the game folder.";
+            en["status_forever_cdn"] = "Downloading Forever from Blizzard's CDN...";
+            en["err_forever_build"] = "The Forever client update did not match. Press Install / Update again. Do not delete the folder.";
+            en["err_forever_build_open"] = "Close the Forever game, then press Install / Update so the client can be replaced.";
+            en["err_forever_disk"] = "Not enough free disk space for the Forever update (about 1.2 GB). Free some space and press Install / Update again. Do not delete the game folder.";
             // Shown when the existing Forever folder is too old for a small update. It tells the
             // user to install once through the launcher, after which updates stay small.
-            e["err_forever_old"] = "This Forever folder is too old for the small update. Install the client once with the launcher, then updates stay small.";
+            en["err_forever_old"] = "This Forever folder is too old for the small update. Install the client once with the launcher, then updates stay small.";
             // Check and repair captions with their index-damage texts. status_forever_idx
             // announces an automatic repair, while err_forever_idx sends the user to the repair
             // button first and Install / Update second.
-            e["btn_forever_check"] = "Check client";
-            e["btn_forever_repair"] = "Repair files";
-            e["status_forever_idx"] = "Index files look damaged. Starting an automatic repair...";
-            e["err_forever_idx"] = "The client indexes are damaged. Press Repair files. If that fails, press Install / Update. Do not delete the folder.";
+            en["btn_forever_check"] = "Check client";
+            en["btn_forever_repair"] = "Repair files";
+            en["status_forever_idx"] = "Index files look damaged. Starting an automatic repair...";
+            en["err_forever_idx"] = "The client indexes are damaged. Press Repair files. If that fails, press Install / Update. Do not delete the folder.";
             // Caption for the client language picker. Only the caption is stored here, not the
             // list of languages.
-            e["forever_locale"] = "Client language";
+            en["forever_locale"] = "Client language";
             // status_forever_check_scan takes one argument, {0}, placed directly after the words
             // game files. With the argument 40% it reads "Checking game files 40%...".
-            e["status_forever_check"] = "Checking the Forever client against Blizzard...";
-            e["status_forever_check_scan"] = "Checking game files {0}...";
+            en["status_forever_check"] = "Checking the Forever client against Blizzard...";
+            en["status_forever_check_scan"] = "Checking game files {0}...";
             // Uses {0}, {3} and {2} but never {1}, so a composite format call must still pass at
             // least four arguments even though one is not shown. With arguments 5, 0, 12 and 3 it
             // reads "Extra files removed: 5." and, after the line feed, "Not part of this update
             // (left in place): 3. Downloaded: 12." Every translation uses the same indices.
-            e["status_forever_check_done"] = "Check finished. Extra files removed: {0}.\nNot part of this update (left in place): {3}. Downloaded: {2}.";
+            en["status_forever_check_done"] = "Check finished. Extra files removed: {0}.\nNot part of this update (left in place): {3}. Downloaded: {2}.";
             // Success text after a clean check. It repeats the login reminder from
             // status_t12_ready so the user sees it at the point of playing.
-            e["status_forever_check_ok"] = "Client files are intact. Press Play. Login is the same email and password as the site.";
+            en["status_forever_check_ok"] = "Client files are intact. Press Play. Login is the same email and password as the site.";
             // Two refusals for the check. One applies when there is no Forever install to check.
             // The other applies when game files are hard-linked to another install, which the
             // check leaves unchanged so the other folder is not altered.
-            e["err_forever_check_missing"] = "Install the Forever client first, then run the check. The check repairs an existing folder.";
-            e["err_forever_shared"] = "These game files are still shared with another Battle.net folder. The check does not change them, because that would change the original install. Copy the client as normal files, without hard links.";
+            en["err_forever_check_missing"] = "Install the Forever client first, then run the check. The check repairs an existing folder.";
+            en["err_forever_shared"] = "These game files are still shared with another Battle.net folder. The check does not change them, because that would change the original install. Copy the client as normal files, without hard links.";
             // Three placeholders: position, total and file name. With 3, 120 and N it reads "Game
             // file 3/120: N". status_client_verify uses the same position/total pair without a
             // name.
-            e["status_client_file"] = "Game file {0}/{1}: {2}";
+            en["status_client_file"] = "Game file {0}/{1}: {2}";
             // Takes the addon name as {0}. With the name N it reads "Downloading addon: N".
-            e["status_addon_dl"] = "Downloading addon: {0}";
+            en["status_addon_dl"] = "Downloading addon: {0}";
             // Download statistics with four placeholders. The variant below drops the ETA slot and
             // its separator and takes three. As far as this table goes, the arguments are
             // ready-made text: nothing here formats byte counts or speeds.
-            e["status_dl_stats"] = "{0} / {1}  ·  {2}  ·  ETA {3}";
-            e["status_dl_stats_no_eta"] = "{0} / {1}  ·  {2}";
+            en["status_dl_stats"] = "{0} / {1}  ·  {2}  ·  ETA {3}";
+            en["status_dl_stats_no_eta"] = "{0} / {1}  ·  {2}";
             // ETA texts from shortest to longest: a fixed under-five-seconds string, then seconds
             // and minutes with one placeholder each, then hours with two. eta_hour with 1 and 25
             // gives "~1h 25m". The Russian and Ukrainian versions put spaces and unit words
             // between the numbers.
-            e["eta_almost"] = "< 5s";
-            e["eta_sec"] = "~{0}s";
-            e["eta_min"] = "~{0} min";
-            e["eta_hour"] = "~{0}h {1}m";
+            en["eta_almost"] = "< 5s";
+            en["eta_sec"] = "~{0}s";
+            en["eta_min"] = "~{0} min";
+            en["eta_hour"] = "~{0}h {1}m";
             // Short status texts for ready, cache clearing and launching, with no placeholders.
             // The cache text fits with the clear-cache option in the settings texts.
-            e["status_ready"] = "Ready.";
-            e["status_clear_cache"] = "Clearing client cache...";
-            e["status_launching"] = "Starting WoW...";
+            en["status_ready"] = "Ready.";
+            en["status_clear_cache"] = "Clearing client cache...";
+            en["status_launching"] = "Starting WoW...";
             // {0} holds the reason the update was skipped, and the game is reported as started
             // anyway. With the reason R it reads "Started WoW (update skipped: R)".
-            e["status_launch_offline"] = "Started WoW (update skipped: {0})";
+            en["status_launch_offline"] = "Started WoW (update skipped: {0})";
             // Shown when the game is started first and the update check continues in the
             // background. No placeholder.
-            e["status_sync_after_play"] = "Game started. Checking updates in background...";
+            en["status_sync_after_play"] = "Game started. Checking updates in background...";
             // Two placeholders, done and total. With 40 and 200 it reads "Verifying game files
             // 40/200...".
-            e["status_client_verify"] = "Verifying game files {0}/{1}...";
+            en["status_client_verify"] = "Verifying game files {0}/{1}...";
             // {0} holds the failure detail after a fixed prefix naming the executable.
             // Translations keep the single placeholder at the end.
-            e["err_launch"] = "Could not start Wow.exe: {0}";
+            en["err_launch"] = "Could not start Wow.exe: {0}";
             // Caption for the portal link. It is the same word in English and Portuguese but is
             // still assigned in each language block.
-            e["portal"] = "Portal";
+            en["portal"] = "Portal";
             // The English table holds UA and the Ukrainian table holds EN. The Russian and
             // Portuguese blocks assign no lang key, so theirs is whatever CloneI18n gave them.
-            e["lang"] = "UA";
+            en["lang"] = "UA";
             // Folder errors. err_no_exe takes one argument, {0}, naming the missing file. With the
             // name F it reads "Missing F after update. Client channel incomplete or not published
             // yet."
-            e["err_no_client"] = "Select a folder for the game (existing Wow.exe or empty install directory).";
-            e["err_no_exe"] = "Missing {0} after update. Client channel incomplete or not published yet.";
+            en["err_no_client"] = "Select a folder for the game (existing Wow.exe or empty install directory).";
+            en["err_no_exe"] = "Missing {0} after update. Client channel incomplete or not published yet.";
             // Manifest failures are split into download/verify and signature cases. err_hash takes
             // the file name as {0}, and err_sig states that the update is refused.
-            e["err_manifest"] = "Could not download or verify the update manifest.";
-            e["err_hash"] = "Download hash mismatch for {0}.";
-            e["err_sig"] = "Manifest signature is invalid. Refusing to update.";
+            en["err_manifest"] = "Could not download or verify the update manifest.";
+            en["err_hash"] = "Download hash mismatch for {0}.";
+            en["err_sig"] = "Manifest signature is invalid. Refusing to update.";
             // HD folder checks. The texts name the presence of loginui.lua as what tells an HD
             // folder from a stock one, and both warn against converting a folder in place.
-            e["err_hd_need_client"] = "HD client not found. Use Install/Update to download via torrent into this folder.";
-            e["err_hd_folder_looks_stock"] = "This folder looks like a stock client (no loginui.lua). Use a separate HD folder — do not convert stock↔HD in place.";
-            e["err_stock_folder_looks_hd"] = "This folder looks like an HD client (loginui.lua present). Switch to the HD channel or pick a different stock folder.";
+            en["err_hd_need_client"] = "HD client not found. Use Install/Update to download via torrent into this folder.";
+            en["err_hd_folder_looks_stock"] = "This folder looks like a stock client (no loginui.lua). Use a separate HD folder — do not convert stock↔HD in place.";
+            en["err_stock_folder_looks_hd"] = "This folder looks like an HD client (loginui.lua present). Switch to the HD channel or pick a different stock folder.";
             // Takes the realm as {0}. With the realm R it reads "Client + addons updated. Realm:
             // R."
-            e["ok_synced"] = "Client + addons updated. Realm: {0}.";
+            en["ok_synced"] = "Client + addons updated. Realm: {0}.";
             // Status line while the flying patch is installed. The on/off wording for that patch
             // is in the set_fly_patch and status_fly_ texts further down.
-            e["status_fly_patch"] = "Installing old-world flying patch...";
+            en["status_fly_patch"] = "Installing old-world flying patch...";
             // Self-update texts, each taking the launcher version as {0}. update_available is
             // phrased as a yes/no question.
-            e["update_available"] = "Launcher update {0} available. Download?";
-            e["status_self_update"] = "Updating launcher to {0}...";
-            e["status_self_restart"] = "Restarting launcher {0}...";
-            e["err_self_update"] = "Launcher auto-update failed: {0}";
+            en["update_available"] = "Launcher update {0} available. Download?";
+            en["status_self_update"] = "Updating launcher to {0}...";
+            en["status_self_restart"] = "Restarting launcher {0}...";
+            en["err_self_update"] = "Launcher auto-update failed: {0}";
             // Realm-list outcomes for folders that are not complete HD clients. Both state that
             // realmlist.wtf was written; one covers a stock client and one an HD client whose
             // login files are incomplete.
-            e["status_hd_skip_stock"] = "Stock client: realmlist.wtf set (no HD loginui.lua).";
-            e["status_hd_skip_incomplete"] = "HD loginui incomplete — left unchanged; realmlist.wtf is set.";
+            en["status_hd_skip_stock"] = "Stock client: realmlist.wtf set (no HD loginui.lua).";
+            en["status_hd_skip_incomplete"] = "HD loginui incomplete — left unchanged; realmlist.wtf is set.";
             // Reminder that account login happens on the portal. The same promise is repeated in
             // accounts_body and set_about, so a wording change touches all three in every
             // language.
-            e["no_credentials"] = "Account login stays on the portal - this launcher never asks for your password.";
+            en["no_credentials"] = "Account login stays on the portal - this launcher never asks for your password.";
             // Tab captions in capitals. The translations keep the capitals, and tab widths must
             // fit the longest one, which is the Portuguese ATUALIZAÇÕES.
-            e["tab_worlds"] = "WORLDS";
-            e["tab_update"] = "UPDATE";
-            e["tab_events"] = "EVENTS";
-            e["tab_addons"] = "ADDONS";
-            e["tab_accounts"] = "ACCOUNTS";
+            en["tab_worlds"] = "WORLDS";
+            en["tab_update"] = "UPDATE";
+            en["tab_events"] = "EVENTS";
+            en["tab_addons"] = "ADDONS";
+            en["tab_accounts"] = "ACCOUNTS";
             // Settings button caption in normal case, unlike the uppercase tab captions above.
-            e["btn_settings"] = "Settings";
+            en["btn_settings"] = "Settings";
             // online_fmt puts two spaces between the word Forever and {0}. With the argument 57 it
             // reads "Forever  57". online_unknown is the fixed text used instead when there is no
             // count.
-            e["online_fmt"] = "Forever  {0}";
-            e["online_unknown"] = "— online";
+            en["online_fmt"] = "Forever  {0}";
+            en["online_unknown"] = "— online";
             // Realm header texts. realm_offline is a short label, and worlds_title is an uppercase
             // heading like the tab captions.
-            e["realm_offline"] = "Realm unreachable";
-            e["worlds_title"] = "REALM";
+            en["realm_offline"] = "Realm unreachable";
+            en["worlds_title"] = "REALM";
             // worlds_body takes five placeholders, {0} to {4}, and worlds_body_total takes four,
             // {0} to {3}. The total variant drops the real-player line, so every later index moves
             // down by one. With N, S, 12, 340 and U the first reads "N", then "Forever · S", then
             // "Real players: 12", "Realm population: 340" and "Uptime: U".
-            e["worlds_body"] = "{0}\nForever  ·  {1}\nReal players: {2}\nRealm population: {3}\nUptime: {4}\n\nOpen Settings, pick a client, then Play.";
-            e["worlds_body_total"] = "{0}\nForever  ·  {1}\nRealm population: {2}\nUptime: {3}\n\nOpen Settings, pick a client, then Play.";
+            en["worlds_body"] = "{0}\nForever  ·  {1}\nReal players: {2}\nRealm population: {3}\nUptime: {4}\n\nOpen Settings, pick a client, then Play.";
+            en["worlds_body_total"] = "{0}\nForever  ·  {1}\nRealm population: {2}\nUptime: {3}\n\nOpen Settings, pick a client, then Play.";
             // Expansion caption. Every language holds the same word, so the block assignments only
             // keep each table explicit.
-            e["exp_wotlk"] = "Forever";
+            en["exp_wotlk"] = "Forever";
             // Offline body with two lines and no placeholders. It tells the user that installing
             // still works while the realm cannot be reached.
-            e["worlds_body_offline"] = "Could not reach the realm pulse.\nYou can still install the client and play when the world is up.";
+            en["worlds_body_offline"] = "Could not reach the realm pulse.\nYou can still install the client and play when the world is up.";
             // Caption for the button that opens Settings from the worlds view, matching the
             // instruction at the end of the worlds texts.
-            e["worlds_go"] = "Open Settings";
+            en["worlds_go"] = "Open Settings";
             // Settings heading and navigation captions, all uppercase. Each translation supplies
             // all five keys.
-            e["settings_title"] = "SETTINGS";
-            e["set_nav_launcher"] = "LAUNCHER";
-            e["set_nav_client"] = "CLIENT";
-            e["set_nav_look"] = "APPEARANCE";
-            e["set_nav_about"] = "ABOUT";
+            en["settings_title"] = "SETTINGS";
+            en["set_nav_launcher"] = "LAUNCHER";
+            en["set_nav_client"] = "CLIENT";
+            en["set_nav_look"] = "APPEARANCE";
+            en["set_nav_about"] = "ABOUT";
             // Theme names. Each language picks its own word rather than a literal translation, as
             // with Vil in Portuguese and Скверна in Ukrainian and Russian.
-            e["set_theme"] = "Theme";
-            e["theme_gold"] = "Gold";
-            e["theme_frost"] = "Frost";
-            e["theme_ember"] = "Ember";
-            e["theme_fel"] = "Fel";
+            en["set_theme"] = "Theme";
+            en["theme_gold"] = "Gold";
+            en["theme_frost"] = "Frost";
+            en["theme_ember"] = "Ember";
+            en["theme_fel"] = "Fel";
             // Background picker. bg_art_n takes the art number as {0}. With 3 it reads "Art 3" in
             // English and "Арт 3" in Ukrainian and Russian.
-            e["set_bg_pick"] = "Background";
-            e["bg_auto"] = "Automatic";
-            e["bg_art_n"] = "Art {0}";
+            en["set_bg_pick"] = "Background";
+            en["bg_auto"] = "Automatic";
+            en["bg_art_n"] = "Art {0}";
             // Start-tab and preferred-world captions. The pref_ values are the same in every
             // language and are repeated per block anyway.
-            e["set_start_tab"] = "Open on";
-            e["set_world_pref"] = "Preferred world";
-            e["pref_wotlk"] = "3.3.5a";
-            e["pref_hd"] = "HD";
-            e["pref_forever"] = "Forever";
+            en["set_start_tab"] = "Open on";
+            en["set_world_pref"] = "Preferred world";
+            en["pref_wotlk"] = "3.3.5a";
+            en["pref_hd"] = "HD";
+            en["pref_forever"] = "Forever";
             // Each option has a caption key and a help key ending in _h, and the translations
             // override both. The autostart help mentions signing in to Windows, the only trigger
             // it describes.
-            e["set_autostart"] = "Start with Windows";
-            e["set_autostart_h"] = "Open NorsaTra when you sign in to Windows.";
+            en["set_autostart"] = "Start with Windows";
+            en["set_autostart_h"] = "Open NorsaTra when you sign in to Windows.";
             // The solid-panels help says the option turns off the glass blur so panels stay a flat
             // dark colour.
-            e["set_solid"] = "Solid panels";
-            e["set_solid_h"] = "Turn off the glass blur so panels stay a flat dark color.";
+            en["set_solid"] = "Solid panels";
+            en["set_solid_h"] = "Turn off the glass blur so panels stay a flat dark color.";
             // Link captions for the portal sections. Cabinet becomes Conta in Portuguese, so
             // captions are not word-for-word translations.
-            e["link_cabinet"] = "Cabinet";
-            e["link_discord"] = "Discord";
-            e["link_shop"] = "Shop";
+            en["link_cabinet"] = "Cabinet";
+            en["link_discord"] = "Discord";
+            en["link_shop"] = "Shop";
             // Hint describing the gold border as the world the launcher opens first, tied to the
             // preferred-world setting above.
-            e["worlds_hint"] = "Pick a world, then Play. The gold border is the world the launcher opens first.";
+            en["worlds_hint"] = "Pick a world, then Play. The gold border is the world the launcher opens first.";
             // Loading text ending in a single ellipsis character rather than three dots. The
             // translations keep the same character.
-            e["worlds_loading"] = "Loading realm status…";
+            en["worlds_loading"] = "Loading realm status…";
             // Window behaviour options, each with caption and help. The restore help names the
             // game executable closing as the trigger for bringing the launcher back.
-            e["set_min_play"] = "Minimize when the game starts";
-            e["set_min_play_h"] = "Hide the launcher window after you click Play.";
-            e["set_restore"] = "Restore when the game exits";
-            e["set_restore_h"] = "Bring the launcher back when Wow.exe closes.";
+            en["set_min_play"] = "Minimize when the game starts";
+            en["set_min_play_h"] = "Hide the launcher window after you click Play.";
+            en["set_restore"] = "Restore when the game exits";
+            en["set_restore_h"] = "Bring the launcher back when Wow.exe closes.";
             // The tray help says the close button hides the window to the tray and that exiting is
             // done from the tray icon's right-click menu. The translations show the close button
             // as the ✕ character.
-            e["set_tray"] = "Minimize to tray on close";
-            e["set_tray_h"] = "The X button hides to the tray instead of quitting. Right-click the tray icon to exit.";
+            en["set_tray"] = "Minimize to tray on close";
+            en["set_tray_h"] = "The X button hides to the tray instead of quitting. Right-click the tray icon to exit.";
             // The \\ escape yields one backslash, so the help text shows Cache\WDB. The help says
             // only part of that folder is cleared, not the whole folder.
-            e["set_clear_cache"] = "Clear game cache before Play";
-            e["set_clear_cache_h"] = "Deletes stale item / quest / NPC gossip cache so texts match the realm. Does not wipe the whole Cache\\WDB folder (that crashed Wow.exe on Play).";
+            en["set_clear_cache"] = "Clear game cache before Play";
+            en["set_clear_cache_h"] = "Deletes stale item / quest / NPC gossip cache so texts match the realm. Does not wipe the whole Cache\\WDB folder (that crashed Wow.exe on Play).";
             // Graphics options. The first switches between the Vulkan path and plain DirectX 9.
             // The second turns the effects overlay on or off, and its help names Error #132 as the
             // case for turning it off.
-            e["set_hd_graphics"] = "HD graphics and Vulkan (DXVK + ReShade)";
-            e["set_hd_graphics_h"] = "Sharper image through Vulkan (DXVK). Off uses normal DirectX 9. Needs a Vulkan driver.";
-            e["set_reshade"] = "Enable ReShade effects";
-            e["set_reshade_h"] = "Off keeps Vulkan smooth and unloads the ReShade overlay. Turn this off if Play crashes with Error #132.";
+            en["set_hd_graphics"] = "HD graphics and Vulkan (DXVK + ReShade)";
+            en["set_hd_graphics_h"] = "Sharper image through Vulkan (DXVK). Off uses normal DirectX 9. Needs a Vulkan driver.";
+            en["set_reshade"] = "Enable ReShade effects";
+            en["set_reshade_h"] = "Off keeps Vulkan smooth and unloads the ReShade overlay. Turn this off if Play crashes with Error #132.";
             // Flying patch option. The help text explains both states: on shows errors at startup
             // until the game has been launched several times, and off removes the patch.
-            e["set_fly_patch"] = "Azeroth flying patch";
-            e["set_fly_patch_h"] = "Off by default. Eastern Kingdoms and Kalimdor flying is turned on only with this switch in the launcher settings. On: the client shows errors when it starts. Launch the game several times — the error then stops. Off: the patch is removed and the client starts without those errors.";
+            en["set_fly_patch"] = "Azeroth flying patch";
+            en["set_fly_patch_h"] = "Off by default. Eastern Kingdoms and Kalimdor flying is turned on only with this switch in the launcher settings. On: the client shows errors when it starts. Launch the game several times — the error then stops. Off: the patch is removed and the client starts without those errors.";
             // Messages after toggling the flying patch: on, removed, the game must be closed
             // first, and the two deferred messages saying the change happens on the next Play.
-            e["status_fly_warn"] = "Flight patch is on. If the client errors on start, launch it several times until the error stops.";
-            e["status_fly_removed"] = "Flight patch removed. The client starts without those errors.";
-            e["status_fly_close_wow"] = "Close the game, then switch the flight patch again.";
-            e["status_fly_next_on"] = "Flight patch will install on the next Play. Expect startup errors until you launch a few times.";
-            e["status_fly_next_off"] = "Flight patch will be removed on the next Play.";
+            en["status_fly_warn"] = "Flight patch is on. If the client errors on start, launch it several times until the error stops.";
+            en["status_fly_removed"] = "Flight patch removed. The client starts without those errors.";
+            en["status_fly_close_wow"] = "Close the game, then switch the flight patch again.";
+            en["status_fly_next_on"] = "Flight patch will install on the next Play. Expect startup errors until you launch a few times.";
+            en["status_fly_next_off"] = "Flight patch will be removed on the next Play.";
             // Vulkan fallback texts. err_no_vulkan reports the switch to DX9, and hd_crash_ask is
             // a yes/no question about resetting to DirectX 9 after a crash.
-            e["err_no_vulkan"] = "Your graphics card does not support the Vulkan API. Starting in standard DX9 mode.";
-            e["hd_crash_ask"] = "The Vulkan graphics stack crashed. Reset to standard DirectX 9?";
+            en["err_no_vulkan"] = "Your graphics card does not support the Vulkan API. Starting in standard DX9 mode.";
+            en["hd_crash_ask"] = "The Vulkan graphics stack crashed. Reset to standard DirectX 9?";
             // The 45 seconds is fixed text. The help says turning rotation off keeps the current
             // image.
-            e["set_bg_rotate"] = "Rotate background every 45s";
-            e["set_bg_rotate_h"] = "Cycle cinematic art while the launcher is open. Off keeps the current image.";
+            en["set_bg_rotate"] = "Rotate background every 45s";
+            en["set_bg_rotate_h"] = "Cycle cinematic art while the launcher is open. Off keeps the current image.";
             // Caption for opening the launcher's data folder. It has no placeholder and no path in
             // the text.
-            e["set_open_data"] = "Open data folder";
+            en["set_open_data"] = "Open data folder";
             // {0} takes the launcher version. The \n\n pair leaves a blank line between blocks.
             // With version V the first line reads "NorsaTra launcher V".
-            e["set_about"] = "NorsaTra launcher {0}\nForever x1\n\nLogin stays on the portal. This app never asks for a password.\n\nportal.example";
+            en["set_about"] = "NorsaTra launcher {0}\nForever x1\n\nLogin stays on the portal. This app never asks for a password.\n\nportal.example";
             // Tray menu captions for reopening the window and exiting.
-            e["set_tray_open"] = "Open";
-            e["set_tray_exit"] = "Exit";
+            en["set_tray_open"] = "Open";
+            en["set_tray_exit"] = "Exit";
             // Updates heading and link buttons. The arrows are written as a hyphen and a
             // greater-than sign in every language, not as an arrow character.
-            e["updates_title"] = "UPDATES";
-            e["btn_all_updates"] = "All updates ->";
-            e["btn_all_news"] = "All news ->";
-            e["btn_read"] = "READ ->";
-            e["btn_close"] = "Close";
+            en["updates_title"] = "UPDATES";
+            en["btn_all_updates"] = "All updates ->";
+            en["btn_all_news"] = "All news ->";
+            en["btn_read"] = "READ ->";
+            en["btn_close"] = "Close";
             // Client picker heading and the two empty-feed messages. Each feed message points to
             // the matching portal page instead of retrying.
-            e["client_pick"] = "CLIENT";
-            e["feed_empty_updates"] = "Could not load the changelog. Open the portal Updates page.";
-            e["feed_empty_news"] = "Could not load news. Open the portal News page.";
+            en["client_pick"] = "CLIENT";
+            en["feed_empty_updates"] = "Could not load the changelog. Open the portal Updates page.";
+            en["feed_empty_news"] = "Could not load news. Open the portal News page.";
             // Events view heading and body, plus captions for switching between news and the
             // changelog.
-            e["events_title"] = "EVENTS";
-            e["events_body"] = "Realm news from the portal.";
-            e["btn_news"] = "News";
-            e["btn_changelog"] = "Changelog";
+            en["events_title"] = "EVENTS";
+            en["events_body"] = "Realm news from the portal.";
+            en["btn_news"] = "News";
+            en["btn_changelog"] = "Changelog";
             // The addons body writes the path with an escaped backslash, which shows one
             // backslash. addons_path writes the same folder with a forward slash, and both stay
             // the same in every language.
-            e["addons_title"] = "ADDONS";
-            e["addons_body"] = "Required NorsaTra addons plus anything already in Interface\\AddOns.";
-            e["addons_open"] = "Open folder";
-            e["addons_refresh"] = "Refresh list";
-            e["addons_path"] = "Interface/AddOns";
+            en["addons_title"] = "ADDONS";
+            en["addons_body"] = "Required NorsaTra addons plus anything already in Interface\\AddOns.";
+            en["addons_open"] = "Open folder";
+            en["addons_refresh"] = "Refresh list";
+            en["addons_path"] = "Interface/AddOns";
             // Two empty-state texts for the addon path: one when no client folder is chosen yet,
             // and one when the folder is chosen but holds no game executable.
-            e["addons_path_empty"] = "Pick a client folder in Settings first.";
-            e["addons_path_missing_exe"] = "The game folder is already selected. The launcher cannot find Wow.exe inside it, so addons have nowhere to install.";
+            en["addons_path_empty"] = "Pick a client folder in Settings first.";
+            en["addons_path_missing_exe"] = "The game folder is already selected. The launcher cannot find Wow.exe inside it, so addons have nowhere to install.";
             // Catalogue texts. addons_cf_count takes the number of addons as {0}. With 480 it
             // reads "CurseForge 3.3.5 · 480 addons". The fallback caption has no count.
-            e["addons_catalog_empty"] = "Could not load the 3.3.5a catalog. Check the portal, then Refresh.";
-            e["addons_cf_count"] = "CurseForge 3.3.5 · {0} addons";
-            e["addons_gh_count"] = "Fallback catalog (GitHub)";
-            e["addons_search"] = "Search CurseForge 3.3.5…";
+            en["addons_catalog_empty"] = "Could not load the 3.3.5a catalog. Check the portal, then Refresh.";
+            en["addons_cf_count"] = "CurseForge 3.3.5 · {0} addons";
+            en["addons_gh_count"] = "Fallback catalog (GitHub)";
+            en["addons_search"] = "Search CurseForge 3.3.5…";
             // Forever catalogue counterparts, parallel to the 3.3.5a keys with a _forever suffix.
             // addons_cf_count_forever also takes its count as {0}.
-            e["addons_title_forever"] = "ADDONS FOREVER";
-            e["addons_cf_count_forever"] = "CurseForge Forever · {0} addons";
-            e["addons_search_forever"] = "Search CurseForge Forever…";
-            e["addons_catalog_empty_forever"] = "Could not load the Forever catalog. Check the portal, then Refresh.";
-            e["addons_loading_forever"] = "Loading CurseForge Forever catalog…";
+            en["addons_title_forever"] = "ADDONS FOREVER";
+            en["addons_cf_count_forever"] = "CurseForge Forever · {0} addons";
+            en["addons_search_forever"] = "Search CurseForge Forever…";
+            en["addons_catalog_empty_forever"] = "Could not load the Forever catalog. Check the portal, then Refresh.";
+            en["addons_loading_forever"] = "Loading CurseForge Forever catalog…";
             // {0} takes the free space in GB on the chosen drive, while the 90 GB requirement is
             // fixed text. With 42 it reads "This drive has 42 GB free."
-            e["err_disk_forever"] = "Not enough free disk space for the Forever client (about 90 GB). This drive has {0} GB free. Free some space, then press Install again.";
+            en["err_disk_forever"] = "Not enough free disk space for the Forever client (about 90 GB). This drive has {0} GB free. Free some space, then press Install again.";
             // Shown while free disk space is checked. It ends in a single ellipsis character like
             // the other loading texts.
-            e["status_disk_check"] = "Checking free disk space…";
+            en["status_disk_check"] = "Checking free disk space…";
             // Loading text for the 3.3.5a catalogue, placed after the Forever keys in source
             // order. Order inside the table does not affect lookups.
-            e["addons_loading"] = "Loading CurseForge 3.3.5 catalog…";
+            en["addons_loading"] = "Loading CurseForge 3.3.5 catalog…";
             // Two placeholders: shown and total. With 50 and 480 it reads "Show more (50 of 480)".
-            e["addons_more"] = "Show more ({0} of {1})";
+            en["addons_more"] = "Show more ({0} of {1})";
             // Empty-category text. It suggests clearing the filter or searching by name, since
             // only the addons loaded so far are filtered.
-            e["addons_cat_empty"] = "Nothing in this category among the loaded addons. Reset the filter or search by name.";
+            en["addons_cat_empty"] = "Nothing in this category among the loaded addons. Reset the filter or search by name.";
             // Per-addon state labels. addon_update is a short button caption and
             // addon_update_available is the longer status text for the same situation.
-            e["addon_missing"] = "Not installed";
-            e["addon_installed"] = "Installed";
-            e["addon_update"] = "Update";
-            e["addon_update_available"] = "Update available";
+            en["addon_missing"] = "Not installed";
+            en["addon_installed"] = "Installed";
+            en["addon_update"] = "Update";
+            en["addon_update_available"] = "Update available";
             // Sort captions and a counter with two placeholders, installed and updates. With 7 and
             // 2 it reads "Installed 7 · Updates 2".
-            e["addons_sort_all"] = "All";
-            e["addons_sort_updates"] = "Updates";
-            e["addons_counts"] = "Installed {0} · Updates {1}";
+            en["addons_sort_all"] = "All";
+            en["addons_sort_updates"] = "Updates";
+            en["addons_counts"] = "Installed {0} · Updates {1}";
             // Shown when the chosen filter matches nothing. It differs from addons_cat_empty,
             // which is for an empty category.
-            e["addons_filter_empty"] = "Nothing matches this filter.";
+            en["addons_filter_empty"] = "Nothing matches this filter.";
             // Install button states and removal caption. addon_installing is the in-progress form
             // of the same button.
-            e["addon_install"] = "Install";
-            e["addon_installing"] = "Installing...";
-            e["addon_remove"] = "Remove";
+            en["addon_install"] = "Install";
+            en["addon_installing"] = "Installing...";
+            en["addon_remove"] = "Remove";
             // Addon archive errors. The first is for a zip with no usable addon folder. The second
             // is for a download that was not a zip at all, such as an error page.
-            e["addon_err_empty"] = "The zip did not contain a 3.3.5a addon folder.";
-            e["addon_err_notzip"] = "The download was not a zip (site returned an error page). Try again.";
+            en["addon_err_empty"] = "The zip did not contain a 3.3.5a addon folder.";
+            en["addon_err_notzip"] = "The download was not a zip (site returned an error page). Try again.";
             // Category captions for the filter. Bags / AH and Auction both mention the auction
             // house in English and stay two separate captions in every translation.
-            e["addon_cat_all"] = "All categories";
-            e["addon_cat_ui"] = "UI";
-            e["addon_cat_raid"] = "Raid / heal";
-            e["addon_cat_combat"] = "Combat";
-            e["addon_cat_quest"] = "Quests";
-            e["addon_cat_bags"] = "Bags / AH";
-            e["addon_cat_map"] = "Map";
-            e["addon_cat_class"] = "Class";
-            e["addon_cat_quality"] = "Quality of life";
-            e["addon_cat_chat"] = "Chat";
-            e["addon_cat_bots"] = "Bots";
-            e["addon_cat_tmog"] = "Transmog";
-            e["addon_cat_ah"] = "Auction";
+            en["addon_cat_all"] = "All categories";
+            en["addon_cat_ui"] = "UI";
+            en["addon_cat_raid"] = "Raid / heal";
+            en["addon_cat_combat"] = "Combat";
+            en["addon_cat_quest"] = "Quests";
+            en["addon_cat_bags"] = "Bags / AH";
+            en["addon_cat_map"] = "Map";
+            en["addon_cat_class"] = "Class";
+            en["addon_cat_quality"] = "Quality of life";
+            en["addon_cat_chat"] = "Chat";
+            en["addon_cat_bots"] = "Bots";
+            en["addon_cat_tmog"] = "Transmog";
+            en["addon_cat_ah"] = "Auction";
             // The English text for addon_cat_other is Player, and the translations follow that
             // meaning, as Гравець, Игрок and Jogador.
-            e["addon_cat_other"] = "Player";
+            en["addon_cat_other"] = "Player";
             // Accounts view. Its body repeats the rule that the launcher has no password field and
             // sends registration and login to the portal.
-            e["accounts_title"] = "PORTAL ACCOUNT";
-            e["accounts_body"] = "No linked accounts in the launcher — and there never will be a password field here.\n\nRegister, log in, shop and vote on the NorsaTra portal. Then start Wow from Play.";
+            en["accounts_title"] = "PORTAL ACCOUNT";
+            en["accounts_body"] = "No linked accounts in the launcher — and there never will be a password field here.\n\nRegister, log in, shop and vote on the NorsaTra portal. Then start Wow from Play.";
             // Portal button captions. The login caption is uppercase in every language and the
             // register caption is not.
-            e["btn_login"] = "LOG IN";
-            e["btn_register"] = "Register";
+            en["btn_login"] = "LOG IN";
+            en["btn_register"] = "Register";
             // Play-state texts. game_running starts with the ● character and uses several spaces
             // as a separator inside one line.
-            e["play_ingame"] = "In game";
-            e["game_running"] = "●  GAME RUNNING    Close the game from the in-game menu.";
-            e["game_ready"] = "Ready to play";
+            en["play_ingame"] = "In game";
+            en["game_running"] = "●  GAME RUNNING    Close the game from the in-game menu.";
+            en["game_ready"] = "Ready to play";
             // Version lines. game_ver_have and game_ver_need take one version each as {0}.
             // game_ver_missing is the word shown in place of a version.
-            e["game_ver_have"] = "Installed: {0}";
-            e["game_ver_need"] = "Required: {0}";
-            e["game_ver_missing"] = "not installed";
+            en["game_ver_have"] = "Installed: {0}";
+            en["game_ver_need"] = "Required: {0}";
+            en["game_ver_missing"] = "not installed";
             // game_update_need takes two arguments, installed and required. With A and B it reads
             // "Update the game. Installed: A. Required: B."
-            e["game_update_btn"] = "Update the game";
-            e["game_update_need"] = "Update the game. Installed: {0}. Required: {1}.";
+            en["game_update_btn"] = "Update the game";
+            en["game_update_need"] = "Update the game. Installed: {0}. Required: {1}.";
             // Shown for a folder with no Forever files. It states that the launcher no longer
             // downloads an older client.
-            e["err_forever_no_base"] = "This folder has no Forever files. The launcher no longer downloads an older client.";
+            en["err_forever_no_base"] = "This folder has no Forever files. The launcher no longer downloads an older client.";
             // Ukrainian table seeded from the English one as it stands before the late English
             // batch. Every key assigned below on uk replaces what CloneI18n gave it, and any key
             // left unassigned keeps that value.
-            var uk = CloneI18n(e);
+            var uk = CloneI18n(en);
             uk["title"] = "Лаунчер NorsaTra";
             uk["client_path"] = "Папка гри (Wow.exe або порожня для встановлення)";
             uk["client_path_stock"] = "Папка звичайного клієнта (окремо від HD)";
@@ -861,7 +861,7 @@ namespace NorsaTra
             uk["launcher_security_body"] = "Підписані оновлення встановлюються після виходу з лаунчера. Якщо антивірус блокує файл, залиште захист увімкненим і повідомте підтримці версію лаунчера та назву виявленої загрози. Відкрити офіційну сторінку завантаження?";
             // Russian table seeded the same way as uk. It never assigns lang, so that key keeps
             // what CloneI18n gave it.
-            var ru = CloneI18n(e);
+            var ru = CloneI18n(en);
             ru["title"] = "Лаунчер NorsaTra";
             ru["client_path"] = "Папка игры (Wow.exe или пустая для установки)";
             ru["client_path_stock"] = "Папка обычного клиента (отдельно от HD)";
@@ -1157,7 +1157,7 @@ namespace NorsaTra
             ru["launcher_security_title"] = "Обновления и безопасность";
             ru["launcher_security_body"] = "Подписанные обновления устанавливаются после выхода из лаунчера. Если антивирус блокирует файл, оставьте защиту включённой и сообщите поддержке версию лаунчера и название обнаруженной угрозы. Открыть официальную страницу загрузки?";
             // Portuguese table seeded like the others. Like ru, it assigns no lang key.
-            var pt = CloneI18n(e);
+            var pt = CloneI18n(en);
             pt["title"] = "Launcher NorsaTra";
             pt["client_path"] = "Pasta do jogo (Wow.exe ou pasta vazia para instalar)";
             pt["client_path_stock"] = "Pasta do cliente padrão (separada do HD)";
@@ -1455,61 +1455,61 @@ namespace NorsaTra
             // Late English batch, assigned after all three CloneI18n calls. Every key here except
             // the stat_ keys also has its own Ukrainian, Russian and Portuguese assignment above,
             // so each language has its own text for them.
-            e["retirement_note"] = "Forever x1 is the only world. Choose its folder, then Install / Update and Play.";
-            e["retirement_button"] = "Forever x1";
-            e["forever_worlds_intro"] = "Choose a separate Forever folder, press Install / Update, then Play. Login with your website email and password.";
-            e["forever_worlds_offline"] = "Choose a separate Forever folder, press Install / Update, then Play. Login with your website email and password.";
+            en["retirement_note"] = "Forever x1 is the only world. Choose its folder, then Install / Update and Play.";
+            en["retirement_button"] = "Forever x1";
+            en["forever_worlds_intro"] = "Choose a separate Forever folder, press Install / Update, then Play. Login with your website email and password.";
+            en["forever_worlds_offline"] = "Choose a separate Forever folder, press Install / Update, then Play. Login with your website email and password.";
             // Home view texts: tab caption, install-state headings, a hero line and three numbered
             // steps, each with a title and a detail sentence.
-            e["home_tab"] = "Home";
-            e["home_missing"] = "Game not installed";
-            e["home_incomplete"] = "Game installation incomplete";
-            e["home_client_idle"] = "Choose a folder to install Forever, or check the files of an existing installation.";
-            e["home_hero"] = "Classic Azeroth. New adventures.";
-            e["home_steps"] = "Get started";
-            e["home_title_1"] = "Create an account";
-            e["home_title_2"] = "Set up Forever";
-            e["home_title_3"] = "Enter the world";
-            e["home_detail_1"] = "Register on the NorsaTra website.";
-            e["home_detail_2"] = "Choose a game folder, then use Install / Update below.";
-            e["home_detail_3"] = "Click Play and sign in with your website email and password.";
-            e["home_folder"] = "Game folder";
-            e["home_guide"] = "Getting started guide";
-            e["home_folder_hint"] = "Choose a folder for Forever.";
-            e["home_working"] = "In progress";
+            en["home_tab"] = "Home";
+            en["home_missing"] = "Game not installed";
+            en["home_incomplete"] = "Game installation incomplete";
+            en["home_client_idle"] = "Choose a folder to install Forever, or check the files of an existing installation.";
+            en["home_hero"] = "Classic Azeroth. New adventures.";
+            en["home_steps"] = "Get started";
+            en["home_title_1"] = "Create an account";
+            en["home_title_2"] = "Set up Forever";
+            en["home_title_3"] = "Enter the world";
+            en["home_detail_1"] = "Register on the NorsaTra website.";
+            en["home_detail_2"] = "Choose a game folder, then use Install / Update below.";
+            en["home_detail_3"] = "Click Play and sign in with your website email and password.";
+            en["home_folder"] = "Game folder";
+            en["home_guide"] = "Getting started guide";
+            en["home_folder_hint"] = "Choose a folder for Forever.";
+            en["home_working"] = "In progress";
             // Takes the online count as {0}. With 57 it reads "57 online".
-            e["home_online"] = "{0} online";
+            en["home_online"] = "{0} online";
             // Fallback home status text with no placeholder, used in place of home_online when
             // there is no count.
-            e["home_status_unknown"] = "Status unavailable";
+            en["home_status_unknown"] = "Status unavailable";
             // The stat_ keys are assigned only in the English table. No language block sets them:
             // uk, ru and pt take theirs from the embedded i18n.json (MergeI18nJson).
-            e["stat_alliance"] = "Alliance online";
-            e["stat_horde"] = "Horde online";
-            e["stat_uptime"] = "Since restart";
-            e["stat_fixes"] = "Published fixes";
+            en["stat_alliance"] = "Alliance online";
+            en["stat_horde"] = "Horde online";
+            en["stat_uptime"] = "Since restart";
+            en["stat_fixes"] = "Published fixes";
             // Three duration formats from longest to shortest. stat_days with 2, 5 and 30 gives
             // "2d 5h 30m", stat_hours with 5 and 30 gives "5h 30m", and stat_minutes with 30 gives
             // "30m".
-            e["stat_days"] = "{0}d {1}h {2}m";
-            e["stat_hours"] = "{0}h {1}m";
-            e["stat_minutes"] = "{0}m";
+            en["stat_days"] = "{0}d {1}h {2}m";
+            en["stat_hours"] = "{0}h {1}m";
+            en["stat_minutes"] = "{0}m";
             // English versions of the Forever version-check texts. They are assigned after the
             // clones like the rest of this batch, and each translation sets its own values.
-            e["status_forever_profile"] = "Checking the Forever version…";
-            e["err_forever_profile_unavailable"] = "The signed Forever version is unavailable. Check your connection and try again.";
-            e["forever_target_build"] = "REQUIRED BUILD";
+            en["status_forever_profile"] = "Checking the Forever version…";
+            en["err_forever_profile_unavailable"] = "The signed Forever version is unavailable. Check your connection and try again.";
+            en["forever_target_build"] = "REQUIRED BUILD";
             // launcher_update_link takes the version as {0}. With V it reads "Launcher V
             // available".
-            e["launcher_update_link"] = "Launcher {0} available";
-            e["launcher_update_manual"] = "Manual launcher download";
-            e["launcher_security_title"] = "Updates and security";
+            en["launcher_update_link"] = "Launcher {0} available";
+            en["launcher_update_manual"] = "Manual launcher download";
+            en["launcher_security_title"] = "Updates and security";
             // Security notice phrased as a yes/no question, with no placeholders.
-            e["launcher_security_body"] = "Signed launcher updates install when you exit the launcher. If antivirus blocks a download, keep protection enabled and send support the launcher version and detection name. Open the official download page?";
+            en["launcher_security_body"] = "Signed launcher updates install when you exit the launcher. If antivirus blocks a download, keep protection enabled and send support the launcher version and detection name. Open the official download page?";
             // Collection initializer calling Add four times with distinct keys, so it cannot throw
             // for a duplicate. The dictionaries are placed as they are, and e includes the late
             // English batch.
-            return new Dictionary<string, Dictionary<string, string>> { { "en", e }, { "uk", uk }, { "ru", ru }, { "pt", pt } };
+            return new Dictionary<string, Dictionary<string, string>> { { "en", en }, { "uk", uk }, { "ru", ru }, { "pt", pt } };
         }
     }
 }
