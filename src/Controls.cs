@@ -87,7 +87,7 @@ namespace NorsaTra
         }
 
         /// <summary>
-        /// A whole-panel invalidation (theme, glass or art change, 3.cs RestyleAccent and
+        /// A whole-panel invalidation (theme, glass or art change, RestyleAccent and
         /// ApplyBgChoice) must repaint every control over the art. Invalidate(true) under Mono
         /// reaches only the direct children and the transparent ones below them, so the opaque
         /// descendants (chips, settings rows) are invalidated here too.

@@ -57,7 +57,7 @@ namespace NorsaTra {
             brandIcon.Disposed += delegate(Object sender, EventArgs e) { if (brandIcon.Image != null) brandIcon.Image.Dispose(); };
             ArtRoot.Controls.Add(brandIcon);
 
-            // Language picker (RP: pick the text language for the whole UI).
+            // Language picker: picks the text language for the whole UI.
             BtnLang = MakeGhostButton("EN  English ▾", 842, 8, 206, 30);
             BtnLang.TextAlign = ContentAlignment.MiddleLeft;
             // The menu is built once here with one item per language. Choosing an item calls
