@@ -48,36 +48,36 @@ namespace NorsaTra
                 throw new Exception("aria2c.exe is missing or corrupt");
 
             _confPath = Path.Combine(Path.GetTempPath(), "idn-aria2-" + _port + ".conf");
-            StringBuilder cm = new StringBuilder();
-            cm.AppendLine("enable-rpc=true");
-            cm.AppendLine("rpc-listen-all=false");
-            cm.AppendLine("rpc-allow-origin-all=true");
-            cm.AppendLine("rpc-listen-port=" + _port);
-            cm.AppendLine("rpc-secret=" + _secret);
-            cm.AppendLine("rpc-max-request-size=16M");
-            cm.AppendLine("dir=" + downloadDir);
-            cm.AppendLine("continue=true");
-            cm.AppendLine("auto-file-renaming=false");
-            cm.AppendLine("enable-dht=true");
-            cm.AppendLine("bt-enable-lpd=true");
-            cm.AppendLine("enable-peer-exchange=true");
-            cm.AppendLine("connect-timeout=45");
-            cm.AppendLine("timeout=120");
-            cm.AppendLine("max-tries=0");
-            cm.AppendLine("retry-wait=5");
-            cm.AppendLine("max-resume-failure-tries=0");
-            cm.AppendLine("lowest-speed-limit=0");
-            cm.AppendLine("max-connection-per-server=4");
-            cm.AppendLine("split=4");
-            cm.AppendLine("min-split-size=8M");
-            cm.AppendLine("bt-max-peers=80");
-            cm.AppendLine("seed-time=0");
-            cm.AppendLine("bt-stop-timeout=0");
-            cm.AppendLine("file-allocation=none");
-            cm.AppendLine("check-certificate=true");
-            cm.AppendLine("quiet=true");
-            cm.AppendLine("console-log-level=error");
-            File.WriteAllText(_confPath, cm.ToString(), new UTF8Encoding(false));
+            StringBuilder conf = new StringBuilder();
+            conf.AppendLine("enable-rpc=true");
+            conf.AppendLine("rpc-listen-all=false");
+            conf.AppendLine("rpc-allow-origin-all=true");
+            conf.AppendLine("rpc-listen-port=" + _port);
+            conf.AppendLine("rpc-secret=" + _secret);
+            conf.AppendLine("rpc-max-request-size=16M");
+            conf.AppendLine("dir=" + downloadDir);
+            conf.AppendLine("continue=true");
+            conf.AppendLine("auto-file-renaming=false");
+            conf.AppendLine("enable-dht=true");
+            conf.AppendLine("bt-enable-lpd=true");
+            conf.AppendLine("enable-peer-exchange=true");
+            conf.AppendLine("connect-timeout=45");
+            conf.AppendLine("timeout=120");
+            conf.AppendLine("max-tries=0");
+            conf.AppendLine("retry-wait=5");
+            conf.AppendLine("max-resume-failure-tries=0");
+            conf.AppendLine("lowest-speed-limit=0");
+            conf.AppendLine("max-connection-per-server=4");
+            conf.AppendLine("split=4");
+            conf.AppendLine("min-split-size=8M");
+            conf.AppendLine("bt-max-peers=80");
+            conf.AppendLine("seed-time=0");
+            conf.AppendLine("bt-stop-timeout=0");
+            conf.AppendLine("file-allocation=none");
+            conf.AppendLine("check-certificate=true");
+            conf.AppendLine("quiet=true");
+            conf.AppendLine("console-log-level=error");
+            File.WriteAllText(_confPath, conf.ToString(), new UTF8Encoding(false));
 
             string cfgArg = _confPath.IndexOf(' ') >= 0
                 ? "--conf-path=\"" + _confPath + "\""
@@ -102,10 +102,10 @@ namespace NorsaTra
             if (_proc == null)
                 throw new Exception("Failed to start aria2c");
 
-            string errTail = "";
+            string stderrText = "";
             ThreadPool.QueueUserWorkItem(delegate
             {
-                try { errTail = _proc.StandardError.ReadToEnd(); } catch { }
+                try { stderrText = _proc.StandardError.ReadToEnd(); } catch { }
             });
 
             if (onStatus != null)
@@ -116,7 +116,7 @@ namespace NorsaTra
                 if (_proc.HasExited)
                 {
                     Thread.Sleep(200);
-                    throw new Exception("aria2 exited early (code " + _proc.ExitCode + "). " + TrimErr(errTail));
+                    throw new Exception("aria2 exited early (code " + _proc.ExitCode + "). " + TrimErr(stderrText));
                 }
                 try
                 {
@@ -126,7 +126,7 @@ namespace NorsaTra
                 catch { Thread.Sleep(100); }
             }
             try { if (!_proc.HasExited) _proc.Kill(); } catch { }
-            throw new Exception("aria2 RPC did not start. " + TrimErr(errTail));
+            throw new Exception("aria2 RPC did not start. " + TrimErr(stderrText));
         }
 
         private static string TrimErr(string s)
@@ -149,8 +149,7 @@ namespace NorsaTra
                 "\"bt-save-metadata\":\"true\"," +
                 "\"follow-torrent\":\"true\"" +
                 "}";
-            string res = Rpc("aria2.addUri", "[[" + JsonString(uri) + "]," + opts + "]", 20000);
-            return StripQuotes(res);
+            return StripQuotes(Rpc("aria2.addUri", "[[" + JsonString(uri) + "]," + opts + "]", 20000));
         }
 
         public string AddTorrent(string torrentPath, string downloadDir, bool checkIntegrity, string selectFile)
@@ -176,8 +175,7 @@ namespace NorsaTra
                 opts += ",\"select-file\":" + JsonString(selectFile);
             opts += "}";
 
-            string res = Rpc("aria2.addTorrent", "[" + JsonString(b64) + ",[]," + opts + "]", 30000);
-            return StripQuotes(res);
+            return StripQuotes(Rpc("aria2.addTorrent", "[" + JsonString(b64) + ",[]," + opts + "]", 30000));
         }
 
         public Dictionary<string, object> TellStatus(string gid)

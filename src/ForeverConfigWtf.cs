@@ -1,7 +1,7 @@
 /*
- * Writes the Forever client's startup settings. Despite its name it only edits the client's
- * WTF\Config.wtf through LauncherForm.UpsertConfigWtfKeys: the client locale on every language
- * pick and test update, and a first config for a fresh test copy.
+ * Writes the Forever client's startup settings into the client's WTF\Config.wtf through
+ * LauncherForm.UpsertConfigWtfKeys: the client locale on every language pick and test update,
+ * and a first config for a fresh test copy.
  */
 using System;
 using System.Collections.Generic;
@@ -10,7 +10,7 @@ using NorsaTra;
 
 namespace VelveLor.Services
 {
-    internal static class WowMemoryPatcher
+    internal static class ForeverConfigWtf
     {
         /// <summary>
         /// Sets the text and audio locale (xxYY, e.g. "ruRU") in installDir\WTF\Config.wtf,

@@ -373,7 +373,7 @@ namespace NorsaTra
         {
             // i only serves FindInfoValue; parsing continues from j at the start of the info
             // value.
-            int i = 0; int info = FindInfoValue(raw, ref i); int j = info;
+            int i = 0; int j = FindInfoValue(raw, ref i);
             var files = new List<TorrentFile>();
             // An info value that is not a dictionary yields no files instead of an error.
             if (raw[j] != (byte)'d') return files;
@@ -473,7 +473,7 @@ namespace NorsaTra
                     WriteBytes(raw, s, i - s, ms);
                     // SkipValue measures the whole info value, and that byte span is written
                     // unchanged without being parsed again.
-                    if (key == "info") { int e = i; SkipValue(raw, ref i); ms.Write(raw, e, i - e); }
+                    if (key == "info") { int infoStart = i; SkipValue(raw, ref i); ms.Write(raw, infoStart, i - infoStart); }
                     else RewriteValue(raw, ref i, ms);
                 }
                 ms.WriteByte((byte)'e'); i++;
@@ -499,12 +499,12 @@ namespace NorsaTra
             int body = c + 1;
             // This applies to any string outside info that starts with one of these schemes, at
             // any depth and under any key. len > 6 requires text after the shortest scheme.
-            bool isUrlLen = len > 6
+            bool isUrl = len > 6
                 && (StartsWith(raw, body, "http://") || StartsWith(raw, body, "https://")
                     || StartsWith(raw, body, "udp://") || StartsWith(raw, body, "tcp://"));
             // Trim trailing whitespace on URL strings only, bounded by the string's own length.
             int trim = 0;
-            if (isUrlLen)
+            if (isUrl)
                 while (trim < len) { byte b = raw[body + len - 1 - trim]; if (b == 13 || b == 10 || b == 32 || b == 9) trim++; else break; }
             int effective = len - trim;
             byte[] hdr = Encoding.ASCII.GetBytes(effective.ToString(CultureInfo.InvariantCulture) + ":");

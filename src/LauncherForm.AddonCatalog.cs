@@ -333,13 +333,13 @@ namespace NorsaTra
             var rows = new List<CatalogAddon>();
             for (var i = 0; i < all.Count; i++)
             {
-                var t = all[i];
+                var addon = all[i];
                 // Mode 1 keeps installed addons, mode 2 keeps missing ones and mode 3 keeps those
                 // with updates. Modes 0, 4 and 5 keep everything.
-                if (AddonSortMode == 1 && !t.Installed) continue;
-                if (AddonSortMode == 2 && t.Installed) continue;
-                if (AddonSortMode == 3 && !t.Update) continue;
-                rows.Add(t);
+                if (AddonSortMode == 1 && !addon.Installed) continue;
+                if (AddonSortMode == 2 && addon.Installed) continue;
+                if (AddonSortMode == 3 && !addon.Update) continue;
+                rows.Add(addon);
             }
 
             // Modes 4 and 5 order rows by the "installed_at" or "updated_at" history value,
@@ -390,12 +390,11 @@ namespace NorsaTra
                 row.Width = w;
                 row.Location = new Point(0, y);
                 row.Bind(it, AddonRowMeta(it), actionText, T["addon_remove"], hasUpdate, busy && !busyRow);
-                var captured = it;
                 // Act installs when an update is pending or the addon is missing, and removes it
                 // otherwise. The flags are read when the click happens, from the addon object
                 // bound to this row.
-                row.Act += delegate { ToggleCatalogAddon(captured, captured.Update || !captured.Installed); };
-                row.Remove += delegate { ToggleCatalogAddon(captured, false); };
+                row.Act += delegate { ToggleCatalogAddon(it, it.Update || !it.Installed); };
+                row.Remove += delegate { ToggleCatalogAddon(it, false); };
                 AddonRows.Surface.Controls.Add(row);
                 // Rows are stacked top to bottom with an 8 pixel gap, and y carries on for the
                 // hint or the button below.
@@ -494,13 +493,13 @@ namespace NorsaTra
         /// </summary>
         private string AddonRowMeta(CatalogAddon it)
         {
-            var bits = it != null && it.Update ? T["addon_update_available"]
+            var status = it != null && it.Update ? T["addon_update_available"]
                        : it != null && it.Installed ? T["addon_installed"] : T["addon_missing"];
-            var meta = bits + AddonDates(it);
+            var meta = status + AddonDates(it);
             var cat = AddonCatLabel(it);
             if (!string.IsNullOrEmpty(cat)) meta += "   ·   " + cat;
-            var sum = it == null ? "" : (it.Summary ?? "");
-            if (!string.IsNullOrEmpty(sum)) meta += "   ·   " + sum;
+            var summary = it == null ? "" : (it.Summary ?? "");
+            if (!string.IsNullOrEmpty(summary)) meta += "   ·   " + summary;
             return meta;
         }
 
@@ -916,9 +915,9 @@ namespace NorsaTra
                 try
                 {
                     Directory.CreateDirectory(addonsDir);
-                    var tmp = Path.Combine(AppDataDir, "cache");
-                    Directory.CreateDirectory(tmp);
-                    var zip = Path.Combine(tmp,
+                    var cacheDir = Path.Combine(AppDataDir, "cache");
+                    Directory.CreateDirectory(cacheDir);
+                    var zip = Path.Combine(cacheDir,
                         "catalog-" + string.Join("_", (it.Id ?? "").Split(Path.GetInvalidFileNameChars())) + ".zip");
                     DownloadFile(url, zip);
                     if (!LooksLikeZip(zip)) throw new Exception(T["addon_err_notzip"]);

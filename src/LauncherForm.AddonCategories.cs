@@ -23,9 +23,9 @@ namespace NorsaTra
         {
             if (Channel == ChannelT12)
             {
-                string cli = ForeverClientDirForAddons();
-                if (!String.IsNullOrEmpty(cli))
-                    return Path.Combine(cli, "Interface", "AddOns");
+                string clientDir = ForeverClientDirForAddons();
+                if (!String.IsNullOrEmpty(clientDir))
+                    return Path.Combine(clientDir, "Interface", "AddOns");
                 return "";
             }
             string root = "";

@@ -21,14 +21,14 @@ namespace NorsaTra
             catch { }
             if (String.IsNullOrEmpty(root))
                 root = PathForChannel(ChannelT12);
-            string exe = ResolveForeverBeta(root);
-            if (String.IsNullOrEmpty(exe))
-                exe = FindForeverExeDir(root);
-            if (String.IsNullOrEmpty(exe))
-                exe = ResolveForeverBeta(ForeverDefaultRoot);
-            if (String.IsNullOrEmpty(exe))
-                exe = FindForeverExeDir(ForeverDefaultRoot);
-            return exe ?? "";
+            string clientDir = ResolveForeverBeta(root);
+            if (String.IsNullOrEmpty(clientDir))
+                clientDir = FindForeverExeDir(root);
+            if (String.IsNullOrEmpty(clientDir))
+                clientDir = ResolveForeverBeta(ForeverDefaultRoot);
+            if (String.IsNullOrEmpty(clientDir))
+                clientDir = FindForeverExeDir(ForeverDefaultRoot);
+            return clientDir ?? "";
         }
     }
 }

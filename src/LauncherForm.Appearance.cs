@@ -538,7 +538,7 @@ namespace NorsaTra
         }
 
         // The language button shows the current language; the dropdown marks it in bold.
-        void ApplyLangChips()
+        void ApplyLangMenu()
         {
             if (BtnLang == null) return;
             // An unknown Lang falls back to index 0 of the parallel UiLangCodes, UiLangShort and
@@ -556,7 +556,7 @@ namespace NorsaTra
             }
         }
 
-        void SetLangChipsEnabled(bool enabled)
+        void SetLangButtonEnabled(bool enabled)
         {
             if (BtnLang != null) BtnLang.Enabled = enabled;
         }
@@ -650,7 +650,7 @@ namespace NorsaTra
             if (LblForeverLocale != null) LblForeverLocale.Text = T["forever_locale"];
             FillForeverLocaleCombo();
             BtnPortal.Text = T["portal"];
-            ApplyLangChips();
+            ApplyLangMenu();
             LblClient.Text = T["forever_target_build"];
             LblActiveClient.Text = ForeverProfile.Build;
             FillClientCombo();
@@ -771,9 +771,9 @@ namespace NorsaTra
             bool hover = (e.State & DrawItemState.Selected) != 0;
             using (SolidBrush bg = new SolidBrush(hover ? PanelBg : FieldBg))
                 e.Graphics.FillRectangle(bg, e.Bounds);
-            Rectangle txt = Rectangle.Inflate(e.Bounds, -5, 0);
+            Rectangle textBounds = Rectangle.Inflate(e.Bounds, -5, 0);
             TextRenderer.DrawText(e.Graphics, combo.GetItemText(combo.Items[e.Index]), combo.Font,
-                txt, Fg, TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+                textBounds, Fg, TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
             e.DrawFocusRectangle();
         }
 

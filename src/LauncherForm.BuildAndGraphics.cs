@@ -184,10 +184,9 @@ namespace NorsaTra
             try {
                 string dataDir = Path.Combine(clientRoot ?? "", "Data", "data");
                 if (!Directory.Exists(dataDir)) return false;
-                FileInfo big = new FileInfo(Path.Combine(dataDir, "data.000"));
-                if (!big.Exists || big.Length < (Int64)200 * 1024 * 1024) return false;
-                string[] idx = Directory.GetFiles(dataDir, "*.idx");
-                return idx.Length > 0;
+                FileInfo data000 = new FileInfo(Path.Combine(dataDir, "data.000"));
+                if (!data000.Exists || data000.Length < 200 * 1024 * 1024) return false;
+                return Directory.GetFiles(dataDir, "*.idx").Length > 0;
             } catch {
                 return false;
             }
@@ -206,8 +205,7 @@ namespace NorsaTra
                 if (ForeverCdnUpdate.IdxFailed(clientRoot)) return false;
                 string receipt = Path.Combine(clientRoot, ".idn-forever-70291");
                 if (!File.Exists(receipt)) return false;
-                string stored = File.ReadAllText(receipt);
-                if (!profile.AcceptsReceipt(stored.Trim())) return false;
+                if (!profile.AcceptsReceipt(File.ReadAllText(receipt).Trim())) return false;
                 if (ForeverCdnUpdate.HasOversizedArchive(clientRoot)) return false;
                 if (ForeverCdnUpdate.HasShortIndex(clientRoot)) return false;
                 return ForeverCdnUpdate.BuildBlockReason(clientRoot, profile.Build) == null
@@ -366,8 +364,7 @@ namespace NorsaTra
                 delegate(string line) { LogSync("forever-cdn", new Exception(line)); });
             // The index-failure mark is cleared and the verified timestamp written only when no
             // block reason remains. Failing to write the timestamp is ignored.
-            string cdnBlocked = ForeverCdnUpdate.BuildBlockReason(clientRoot, profile.Build);
-            if (cdnBlocked != null) throw new Exception(T["err_forever_build"]);
+            if (ForeverCdnUpdate.BuildBlockReason(clientRoot, profile.Build) != null) throw new Exception(T["err_forever_build"]);
             ForeverCdnUpdate.ClearIdxFailed(clientRoot);
             try {
                 File.WriteAllText(Path.Combine(clientRoot, ".idn-forever-verified"), DateTime.UtcNow.ToString("o"));
@@ -517,10 +514,10 @@ namespace NorsaTra
         private static bool VulkanLoaderPresent()
         {
             string win = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-            string sys32 = Environment.Is64BitOperatingSystem
+            string loaderPath = Environment.Is64BitOperatingSystem
                 ? Path.Combine(win, "SysWOW64", "vulkan-1.dll")
                 : Path.Combine(win, "System32", "vulkan-1.dll");
-            return File.Exists(sys32);
+            return File.Exists(loaderPath);
         }
 
         /// <summary>
@@ -683,8 +680,8 @@ namespace NorsaTra
             MoveReplace(Path.Combine(wowRoot, "d3d9.dll"), Path.Combine(wowRoot, "d3d9.dll.disabled"));
             SetReShadeEnabled(wowRoot, false);
             string userBak = Path.Combine(wowRoot, "d3d9.dll.userbak");
-            string liveBak = Path.Combine(wowRoot, "d3d9.dll");
-            if (File.Exists(userBak) && !File.Exists(liveBak)) File.Move(userBak, liveBak);
+            string liveD3d9 = Path.Combine(wowRoot, "d3d9.dll");
+            if (File.Exists(userBak) && !File.Exists(liveD3d9)) File.Move(userBak, liveD3d9);
             TryDeleteFile(Path.Combine(wowRoot, ".idn-hd-graphics"));
         }
 
@@ -760,15 +757,15 @@ namespace NorsaTra
                 { "detailDrawn", 128 },
                 { "textureCacheSize", 268435456 }
             };
-            Dictionary<string, string> into = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, string> updates = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (KeyValuePair<string, int> kv in minVals) {
-                if (CvarBelow(cfg, kv.Key, kv.Value, false)) into[kv.Key] = kv.Value.ToString();
+                if (CvarBelow(cfg, kv.Key, kv.Value, false)) updates[kv.Key] = kv.Value.ToString();
             }
             // shadowLOD is checked with the last argument set to true, unlike the others, and is
             // written as 0 when CvarBelow returns true. maxFPS is always set to 0.
-            if (CvarBelow(cfg, "shadowLOD", 0, true)) into["shadowLOD"] = "0";
-            into["maxFPS"] = "0";
-            UpsertConfigWtfKeys(cfg, into);
+            if (CvarBelow(cfg, "shadowLOD", 0, true)) updates["shadowLOD"] = "0";
+            updates["maxFPS"] = "0";
+            UpsertConfigWtfKeys(cfg, updates);
         }
     }
 }

@@ -108,10 +108,10 @@ namespace NorsaTra
         /// </summary>
         private void WriteForeverLocaleFiles()
         {
-            var testRoot = ResolveForeverBeta(PathForChannel(ChannelT12));
-            if (string.IsNullOrEmpty(testRoot)) testRoot = ResolveForeverBeta(ForeverDefaultRoot);
-            if (string.IsNullOrEmpty(testRoot)) return;
-            WowMemoryPatcher.ApplyForeverLocale(testRoot, ForeverLocale);
+            var testInstall = ResolveForeverBeta(PathForChannel(ChannelT12));
+            if (string.IsNullOrEmpty(testInstall)) testInstall = ResolveForeverBeta(ForeverDefaultRoot);
+            if (string.IsNullOrEmpty(testInstall)) return;
+            ForeverConfigWtf.ApplyForeverLocale(testInstall, ForeverLocale);
         }
 
         private void ApplyChannelUi()
@@ -499,19 +499,19 @@ namespace NorsaTra
                 var copy = MakeGhostButton(ForeverSetupText("Copy diagnostics", "Скопіювати діагностику"), 195, 413, 226, 34);
                 var copied = new Label { AutoSize = true, Location = new Point(435, 420) };
                 var cancel = MakeGhostButton(ForeverSetupText("Later", "Пізніше"), 502, 413, 97, 34);
-                var done = MakeGhostButton(ForeverSetupText("Save", "Зберегти"), 610, 413, 108, 34);
-                var oldClient = MakeGhostButton(ForeverSetupText("Update a Forever Test copy", "Оновити копію Forever Test"), 20, 455, 250, 34);
+                var save = MakeGhostButton(ForeverSetupText("Save", "Зберегти"), 610, 413, 108, 34);
+                var updateTestCopy = MakeGhostButton(ForeverSetupText("Update a Forever Test copy", "Оновити копію Forever Test"), 20, 455, 250, 34);
                 cancel.DialogResult = DialogResult.Cancel;
-                done.DialogResult = DialogResult.OK;
+                save.DialogResult = DialogResult.OK;
                 dialog.CancelButton = cancel;
-                dialog.AcceptButton = done;
-                dialog.Controls.AddRange(new Control[] { title, folder, path, browse, search, copies, build, status, repair, copy, copied, cancel, done, oldClient });
+                dialog.AcceptButton = save;
+                dialog.Controls.AddRange(new Control[] { title, folder, path, browse, search, copies, build, status, repair, copy, copied, cancel, save, updateTestCopy });
                 // State shared between refresh and the handlers. Refresh rewrites all four on each
                 // path change, so diagnostics and the final save use the last refreshed values.
                 var selected = "";
-                var have = "";
-                var hasFiles = false;
-                var shared = false;
+                var installedBuild = "";
+                var hasCascFiles = false;
+                var hasSharedFiles = false;
                 // Strips spaces and quotes from the typed path; a missing folder yields an empty
                 // selection and empty root. The build is read from the selection first, then from
                 // the resolved client root when the two differ.
@@ -519,34 +519,34 @@ namespace NorsaTra
                 {
                     var requested = path.Text.Trim().Trim('"');
                     selected = Directory.Exists(requested) ? Path.GetFullPath(requested) : "";
-                    var testRoot = selected.Length == 0 ? "" : ForeverTorrentLayout.ResolveClientRoot(selected);
-                    have = InstalledForeverVersion(selected);
+                    var clientRoot = selected.Length == 0 ? "" : ForeverTorrentLayout.ResolveClientRoot(selected);
+                    installedBuild = InstalledForeverVersion(selected);
                     // Example: a parent folder whose build is found only in its resolved client
                     // root still shows that build.
-                    if (have.Length == 0 && !string.Equals(selected, testRoot, StringComparison.OrdinalIgnoreCase))
+                    if (installedBuild.Length == 0 && !string.Equals(selected, clientRoot, StringComparison.OrdinalIgnoreCase))
                     {
-                        have = InstalledForeverVersion(testRoot);
+                        installedBuild = InstalledForeverVersion(clientRoot);
                     }
                     build.Text = string.Format(
                         ForeverSetupText("Installed build: {0}\nRequired build: {1}", "Знайдений білд: {0}\nПотрібний білд: {1}"),
-                        have.Length == 0 ? T["game_ver_missing"] : have, ForeverProfile.Build);
+                        installedBuild.Length == 0 ? T["game_ver_missing"] : installedBuild, ForeverProfile.Build);
                     // Files count as present only when the resolved root has the index files; the
                     // shared check runs only then.
-                    hasFiles = testRoot.Length != 0 && ForeverHasCascIndexes(testRoot);
-                    shared = hasFiles && ForeverCdnUpdate.IsSharedBattleNet(testRoot);
+                    hasCascFiles = clientRoot.Length != 0 && ForeverHasCascIndexes(clientRoot);
+                    hasSharedFiles = hasCascFiles && ForeverCdnUpdate.IsSharedBattleNet(clientRoot);
                     // Save needs only an existing folder, so a folder without client files can
                     // still be saved.
-                    done.Enabled = selected.Length != 0;
+                    save.Enabled = selected.Length != 0;
                     // Repair needs an online profile to compare against and client files that are
                     // not shared with another installation.
-                    repair.Enabled = ForeverProfileOnline && hasFiles && !shared;
+                    repair.Enabled = ForeverProfileOnline && hasCascFiles && !hasSharedFiles;
                     // Messages are checked in priority order: shared install, no folder, no files,
                     // profile offline, build match, otherwise an update is needed.
-                    if (shared) status.Text = T["err_forever_shared"];
+                    if (hasSharedFiles) status.Text = T["err_forever_shared"];
                     else if (selected.Length == 0) status.Text = T["home_folder_hint"];
-                    else if (!hasFiles) status.Text = T["err_forever_check_missing"];
+                    else if (!hasCascFiles) status.Text = T["err_forever_check_missing"];
                     else if (!ForeverProfileOnline) status.Text = T["err_forever_profile_unavailable"];
-                    else if (string.Equals(have, ForeverProfile.Build, StringComparison.Ordinal)) status.Text = T["game_ready"];
+                    else if (string.Equals(installedBuild, ForeverProfile.Build, StringComparison.Ordinal)) status.Text = T["game_ready"];
                     else status.Text = ForeverSetupText(
                         "This client needs an update. Repair can update the selected copy.",
                         "Цей клієнт потребує оновлення. Відновлення може оновити вибрану копію.");
@@ -583,12 +583,12 @@ namespace NorsaTra
                 // Setting DialogResult closes the modal form; the result is acted on after
                 // ShowDialog returns.
                 repair.Click += delegate { dialog.DialogResult = DialogResult.Retry; };
-                oldClient.Click += delegate { dialog.DialogResult = DialogResult.Yes; };
+                updateTestCopy.Click += delegate { dialog.DialogResult = DialogResult.Yes; };
                 copy.Click += delegate
                 {
                     // The diagnostic text is built on the UI thread from the current refresh state
                     // before the probe starts.
-                    var diagnostic = ForeverSetupDiagnostic(selected, have, hasFiles, shared);
+                    var diagnostic = ForeverSetupDiagnostic(selected, installedBuild, hasCascFiles, hasSharedFiles);
                     // The button stays disabled until the result is posted back, so probes cannot
                     // overlap.
                     copy.Enabled = false;
@@ -740,9 +740,9 @@ namespace NorsaTra
                         // Config.wtf; locale and realmlist are applied on every run.
                         if (!File.Exists(Path.Combine(testInstall, "WTF", "Config.wtf")))
                         {
-                            WowMemoryPatcher.PrepareTestStartupConfig(testInstall, "wow.server.example:18119", locale);
+                            ForeverConfigWtf.PrepareTestStartupConfig(testInstall, "wow.server.example:18119", locale);
                         }
-                        WowMemoryPatcher.ApplyForeverLocale(testInstall, locale);
+                        ForeverConfigWtf.ApplyForeverLocale(testInstall, locale);
                         ApplyT12Realmlist(testInstall, "wow.server.example:18119");
                         var checkReason = VerifyT12Realmlist(testInstall, "wow.server.example:18119");
                         // A non-empty reason from the check aborts the run through the catch
@@ -785,9 +785,9 @@ namespace NorsaTra
         {
             if (!Directory.Exists(testRoot) || string.IsNullOrEmpty(liveRoot)) return false;
             // Walks from testRoot up to the drive root; any linked ancestor rejects the path.
-            for (var link = new DirectoryInfo(testRoot); link != null; link = link.Parent)
+            for (var dir = new DirectoryInfo(testRoot); dir != null; dir = dir.Parent)
             {
-                if ((link.Attributes & FileAttributes.ReparsePoint) != 0) return false;
+                if ((dir.Attributes & FileAttributes.ReparsePoint) != 0) return false;
             }
             foreach (var name in new[] { "Data", @"Data\data", @"Data\config", "_forever_", "_classic_beta_" })
             {

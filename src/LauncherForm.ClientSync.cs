@@ -144,7 +144,7 @@ namespace NorsaTra
                 if (File.Exists(zipPath) && Sha256File(zipPath) == sha)
                     need = false;
                 if (need) {
-                    long addonSize = ToLong(addon.ContainsKey("size") ? addon["size"] : (object)0);
+                    long addonSize = ToLong(addon.ContainsKey("size") ? addon["size"] : 0);
                     TransferMeter meter = new TransferMeter();
                     string headline = string.Format(T["status_addon_dl"], name);
                     DownloadFile(zipUrl, zipPath, delegate(long recv, long total) {
@@ -216,9 +216,8 @@ namespace NorsaTra
         private string SyncClient(string wowRoot, bool verifyClientFiles)
         {
             SetStatus(T["status_syncing"]);
-            string rsaXml = LoadPublicPem();
             // The public key read by LoadPublicPem is passed in with the manifest URL from Config.
-            Dictionary<string, object> manifest = GetSignedManifest(Str(Config, "manifest_url"), rsaXml, 90000);
+            Dictionary<string, object> manifest = GetSignedManifest(Str(Config, "manifest_url"), LoadPublicPem(), 90000);
             string baseUrl = ClientManifestBaseUrl(manifest);
 
             bool isHd = Channel == ChannelHd;
@@ -348,15 +347,13 @@ namespace NorsaTra
             {
                 TransferMeter setupMeter = new TransferMeter();
                 try {
-                    string toolsSnap = toolsDir;
-                    string uaSnap = Ua;
                     // Setup progress waits while paused. When the size is unknown, the bytes
                     // received so far stand in as the total.
                     Action<string, long, long> onSetup = delegate(string name, long got, long total) {
                         Xfer.WaitIfPaused();
                         ReportTransfer(string.Format(T["status_aria2_dl"], name), got, total > 0 ? total : got, setupMeter, false);
                     };
-                    aria2Bin = Aria2Session.EnsureAria2(toolsSnap, uaSnap, onSetup);
+                    aria2Bin = Aria2Session.EnsureAria2(toolsDir, Ua, onSetup);
                 } catch (Exception ex) {
                     // Errors from the setup are turned into the launcher's own message by
                     // TranslateNetError.
@@ -379,13 +376,11 @@ namespace NorsaTra
             if (!useTorrentFile) {
                 TransferMeter torrentMeter = new TransferMeter();
                 try {
-                    string urlSnap = torrentUrl;
-                    string fileSnap = torrentFile;
                     Action<long, long> onTorrent = delegate(long got, long total) {
                         Xfer.WaitIfPaused();
                         ReportTransfer(T["status_torrent_dl"], got, total > 0 ? total : got, torrentMeter, false);
                     };
-                    DownloadFile(urlSnap, fileSnap, onTorrent);
+                    DownloadFile(torrentUrl, torrentFile, onTorrent);
                     useTorrentFile = UsableTorrentFile(torrentFile);
                 } catch (Exception ex) {
                     LogSync("torrent-http", ex);
@@ -553,8 +548,8 @@ namespace NorsaTra
                     if (idleVerify > 45 && !Xfer.IsPaused)
                         throw new Exception(T["err_torrent_stalled"]);
                 } else if (speed == 0 && !Xfer.IsPaused) {
-                    double idleMinutes = totalLen > 512L * 1024L * 1024L ? 45 : 15;
-                    if ((DateTime.UtcNow - progressMark).TotalMinutes > idleMinutes)
+                    double stallLimitMinutes = totalLen > 512L * 1024L * 1024L ? 45 : 15;
+                    if ((DateTime.UtcNow - progressMark).TotalMinutes > stallLimitMinutes)
                         throw new Exception(T["err_torrent_stalled"]);
                 }
                 meter.Update(done);
@@ -570,7 +565,7 @@ namespace NorsaTra
                 // An ETA is computed only when speed exceeds 256 B/s and bytes remain: e.g.
                 // 1,000,000 bytes left at 100,000 B/s gives 10 s. Otherwise NaN goes to FormatEta,
                 // and an empty result picks the stats text without an ETA.
-                double secLeft = (speed > 256 && totalLen > done) ? (double)(totalLen - done) / (double)speed : double.NaN;
+                double secLeft = (speed > 256 && totalLen > done) ? (double)(totalLen - done) / speed : double.NaN;
                 string etaStr = FormatEta(secLeft);
                 if (String.IsNullOrEmpty(etaStr))
                     SetStats(String.Format(T["status_dl_stats_no_eta"], doneStr, totalStr, spd));
@@ -594,7 +589,7 @@ namespace NorsaTra
                 throw new Exception(T["err_torrent_incomplete"]);
             // The marker holds the UTC time in round-trip ("o") format, and a write failure is
             // ignored.
-            try { File.WriteAllText(Path.Combine(finalRoot, ".idn-hd-verified"), DateTime.UtcNow.ToString("o")); } catch { }
+            try { File.WriteAllText(Path.Combine(finalRoot, HdTorrentLayout.MarkerName), DateTime.UtcNow.ToString("o")); } catch { }
             ClearWritableWowTree(finalRoot);
             return finalRoot;
         }
@@ -825,8 +820,6 @@ namespace NorsaTra
                         ForeverCdnUpdate.ClearCachedIndexes(product, true);
                     }
                     TransferMeter meter = new TransferMeter();
-                    string productSnap = product;
-                    Dictionary<string, object> payloadSnap = payload;
                     Action onCheckPause = delegate { Xfer.WaitIfPaused(); };
                     Action<long, long> onCheckProgress = delegate(long done, long total) {
                         ReportTransfer(T["status_forever_check"], done, total, meter, false);
@@ -843,7 +836,7 @@ namespace NorsaTra
                     // Apply does the check and repair, calls back for pause, progress and log
                     // lines, and returns the counts used below.
                     ForeverCdnUpdate.Outcome outcome = ForeverCdnUpdate.Apply(
-                        productSnap, payloadSnap, onCheckPause, onCheckProgress, onCheckLog, true);
+                        product, payload, onCheckPause, onCheckProgress, onCheckLog, true);
                     // Reached only when Apply returns, so the idx-failed mark is cleared only
                     // after a completed run.
                     ForeverCdnUpdate.ClearIdxFailed(product);
@@ -851,7 +844,7 @@ namespace NorsaTra
                     string beta = ResolveForeverBeta(product);
                     if (String.IsNullOrEmpty(beta))
                         throw new Exception(T["err_forever_build"]);
-                    ApplyT12Realmlist(beta, "wow.game-portal.example");
+                    ApplyT12Realmlist(beta, T12PortalHost);
                     // Zero corrupt, unfixed and fetched counts mean nothing needed repair.
                     // Otherwise the status lists removed, corrupt, fetched and unfixed counts.
                     if (outcome.Corrupt == 0 && outcome.Unfixed == 0 && outcome.Fetched == 0)
@@ -912,21 +905,21 @@ namespace NorsaTra
         /// </summary>
         private static void SeedForeverRuntime(string clientRoot) {
             string beta = Path.Combine(clientRoot, "_classic_beta_");
-            string fv = Path.Combine(clientRoot, "_forever_");
+            string foreverDir = Path.Combine(clientRoot, "_forever_");
             if (!Directory.Exists(beta))
                 return;
-            Directory.CreateDirectory(fv);
+            Directory.CreateDirectory(foreverDir);
             string[] folders = new string[] { "Utils", "D3D12", "Interface", "WTF" };
             for (int i = 0; i < folders.Length; i++) {
                 string src = Path.Combine(beta, folders[i]);
-                string dst = Path.Combine(fv, folders[i]);
+                string dst = Path.Combine(foreverDir, folders[i]);
                 if (Directory.Exists(src) && !Directory.Exists(dst))
                     CopyTree(src, dst);
             }
             string[] runtime = new string[] { "GFSDK_Aftermath_Lib.x64.dll", "icudt78l.dat", "libxell.dll", "BlizzardError.exe" };
             for (int i = 0; i < runtime.Length; i++) {
                 string src = Path.Combine(beta, runtime[i]);
-                string dst = Path.Combine(fv, runtime[i]);
+                string dst = Path.Combine(foreverDir, runtime[i]);
                 if (File.Exists(src) && !File.Exists(dst))
                     File.Copy(src, dst);
             }

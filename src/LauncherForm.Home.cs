@@ -222,15 +222,15 @@ namespace NorsaTra
                 BtnPlay.MutedLook = false;
                 if (Channel == ChannelT12)
                 {
-                    string rootChk = TxtPath.Text.Trim().Trim('"');
+                    string typedRoot = TxtPath.Text.Trim().Trim('"');
                     string have;
-                    bool needUpdate = ForeverMustUpdate(rootChk, out have);
+                    bool needUpdate = ForeverMustUpdate(typedRoot, out have);
                     // Index completeness is checked only when the build already matches, so a
                     // wrong build reports as needing an update rather than as incomplete.
                     bool incomplete = !needUpdate &&
-                        !ForeverHasCascIndexes(ForeverTorrentLayout.ResolveClientRoot(rootChk));
-                    string folderHint = String.IsNullOrEmpty(rootChk)
-                        ? T["home_folder_hint"] : rootChk;
+                        !ForeverHasCascIndexes(ForeverTorrentLayout.ResolveClientRoot(typedRoot));
+                    string folderHint = String.IsNullOrEmpty(typedRoot)
+                        ? T["home_folder_hint"] : typedRoot;
                     // The message is chosen in this order: incomplete install; a known but wrong
                     // build, with its version; missing; ready. The folder, or a hint when it is
                     // empty, always follows on a second line.
@@ -545,8 +545,7 @@ namespace NorsaTra
                     if (img == null) continue;
                     if (IsHandleCreated)
                     {
-                        Image copy = img;
-                        BeginInvoke(new Action(delegate { BgPool.Add(copy); }));
+                        BeginInvoke(new Action(delegate { BgPool.Add(img); }));
                     }
                     else BgPool.Add(img);
                     added++;

@@ -84,7 +84,7 @@ namespace NorsaTra
                     string beta = ResolveForeverBeta(product);
                     if (String.IsNullOrEmpty(beta))
                         throw new Exception(T["err_t12_no_exe"]);
-                    WowMemoryPatcher.ApplyForeverLocale(beta, ForeverLocale);
+                    ForeverConfigWtf.ApplyForeverLocale(beta, ForeverLocale);
                     ApplyT12Realmlist(beta, T12PortalHost);
                     string reason = VerifyT12Realmlist(beta, T12PortalHost);
                     if (!String.IsNullOrEmpty(reason))

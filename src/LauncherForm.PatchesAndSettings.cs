@@ -4,7 +4,7 @@
  * DBFilesClient and interface folders from Data/WorgoblinMpqName into each locale subfolder of
  * Data. They choose those subfolders with one shared name filter, and the removal methods delete
  * the same folder and file names again. Fly and character-select patches are whole MPQ files,
- * written per locale through WriteFlyMpqFile, which leaves identical files alone. Settings pass
+ * written per locale through WriteMpqFileIfChanged, which leaves identical files alone. Settings pass
  * through LoadConfig, LoadState and SaveState as JSON dictionaries, and nearly every filesystem
  * step swallows its own exceptions so one failed step does not stop the rest.
  */
@@ -232,9 +232,9 @@ namespace NorsaTra
                 {
                     // Copies from the pack's own Interface subfolder, the same source used for the
                     // root copy above.
-                    string locMpq = Path.Combine(mpqIf, name);
-                    if (Directory.Exists(locMpq))
-                        CopyDir(locMpq, Path.Combine(locIf, name));
+                    string srcDir = Path.Combine(mpqIf, name);
+                    if (Directory.Exists(srcDir))
+                        CopyDir(srcDir, Path.Combine(locIf, name));
                 }
             }
         }
@@ -291,7 +291,7 @@ namespace NorsaTra
             // Empty input and Y, the letter in use, are never cleared.
             if (string.IsNullOrEmpty(letter))
                 return;
-            if (string.Equals(letter, "Y", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(letter, WorgoblinLocaleLetter, StringComparison.OrdinalIgnoreCase))
                 return;
 
             string dataDir = Path.Combine(wowRoot, "Data");
@@ -450,13 +450,13 @@ namespace NorsaTra
                 || target.StartsWith(rootFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
         /// <summary>
-        /// Reads config.defaults.json from ScriptDir. A missing or unparsable file, or a top-level
+        /// Reads config.defaults.json from ProgramDir. A missing or unparsable file, or a top-level
         /// value that is not an object and so fails the cast, falls back to the built-in defaults,
         /// which carry Version as launcher_version.
         /// </summary>
         Dictionary<string, object> LoadConfig()
         {
-            string p = Path.Combine(ScriptDir, "config.defaults.json");
+            string p = Path.Combine(ProgramDir, "config.defaults.json");
             if (File.Exists(p))
             {
                 try
@@ -478,7 +478,7 @@ namespace NorsaTra
             };
         }
         /// <summary>
-        /// Prefers the embedded public.pem resource, then public.pem in ScriptDir, and throws when
+        /// Prefers the embedded public.pem resource, then public.pem in ProgramDir, and throws when
         /// neither exists, so callers must handle an exception.
         /// </summary>
         string LoadPublicPem()
@@ -492,7 +492,7 @@ namespace NorsaTra
                         return r.ReadToEnd();
                 }
             }
-            string onDisk = Path.Combine(ScriptDir, "public.pem");
+            string onDisk = Path.Combine(ProgramDir, "public.pem");
             if (File.Exists(onDisk))
                 return File.ReadAllText(onDisk, Encoding.UTF8);
             throw new Exception("Missing public.pem");
@@ -735,9 +735,9 @@ namespace NorsaTra
                 if (string.IsNullOrEmpty(loc) || loc.Length != 4 || loc.StartsWith("patch", StringComparison.OrdinalIgnoreCase))
                     continue;
                 string mpqName = "patch-" + loc + "-Y.MPQ";
-                // WriteFlyMpqFile first deletes any folder with this name, such as a Y folder left
+                // WriteMpqFileIfChanged first deletes any folder with this name, such as a Y folder left
                 // by the Worgoblin install, and then writes the file.
-                WriteFlyMpqFile(Path.Combine(dir, mpqName), cs);
+                WriteMpqFileIfChanged(Path.Combine(dir, mpqName), cs);
             }
         }
 
@@ -776,14 +776,14 @@ namespace NorsaTra
 
             string dataDir = Path.Combine(wowRoot, "Data");
             Directory.CreateDirectory(dataDir);
-            WriteFlyMpqFile(Path.Combine(dataDir, "patch-O.MPQ"), fly);
+            WriteMpqFileIfChanged(Path.Combine(dataDir, "patch-O.MPQ"), fly);
 
             if (LooksLikeHdClient(wowRoot))
             {
                 // Old V files are cleared before writing, so a locale with no HD archive of its
                 // own ends up with no V patch rather than a stale one.
                 RemoveLegacyFlyZMpqs(dataDir);
-                RemoveFlyLetterMpqs(dataDir, "V");
+                RemoveFlyLetterMpqs(dataDir, FlyLocaleLetter);
                 foreach (string dir in Directory.GetDirectories(dataDir))
                 {
                     string loc = Path.GetFileName(dir);
@@ -799,19 +799,19 @@ namespace NorsaTra
                         Path.Combine("flyanywhere", ChannelHd));
                     if (flyLoc == null || flyLoc.Length < 32)
                         continue;
-                    WriteFlyMpqFile(Path.Combine(dir, "patch-" + loc + "-V.MPQ"), flyLoc);
+                    WriteMpqFileIfChanged(Path.Combine(dir, "patch-" + loc + "-V.MPQ"), flyLoc);
                 }
                 return;
             }
 
-            WriteFlyMpqFile(Path.Combine(dataDir, "patch-V.MPQ"), fly);
+            WriteMpqFileIfChanged(Path.Combine(dataDir, "patch-V.MPQ"), fly);
             foreach (string dir in Directory.GetDirectories(dataDir))
             {
                 string loc = Path.GetFileName(dir);
                 if (string.IsNullOrEmpty(loc) || loc.Length != 4 || loc.StartsWith("patch", StringComparison.OrdinalIgnoreCase)
                     || !char.IsLetter(loc[0]) || loc.IndexOf('.') >= 0)
                     continue;
-                WriteFlyMpqFile(Path.Combine(dir, "patch-" + loc + "-V.MPQ"), fly);
+                WriteMpqFileIfChanged(Path.Combine(dir, "patch-" + loc + "-V.MPQ"), fly);
             }
             // Z leftovers are removed only after the V files are in place.
             RemoveLegacyFlyZMpqs(dataDir);
@@ -835,7 +835,7 @@ namespace NorsaTra
             TryDeleteFile(Path.Combine(dataDir, "patch-V.mpq"));
             TryDeleteFile(Path.Combine(dataDir, "patch-v.MPQ"));
             TryDeleteFile(Path.Combine(dataDir, "patch-v.mpq"));
-            RemoveFlyLetterMpqs(dataDir, "V");
+            RemoveFlyLetterMpqs(dataDir, FlyLocaleLetter);
             RemoveLegacyFlyZMpqs(dataDir);
         }
 
@@ -891,7 +891,7 @@ namespace NorsaTra
         /// unchanged content is not rewritten. All errors are ignored, so callers can't tell
         /// whether the write happened.
         /// </summary>
-        static void WriteFlyMpqFile(string path, byte[] mpq)
+        static void WriteMpqFileIfChanged(string path, byte[] mpq)
         {
             try
             {

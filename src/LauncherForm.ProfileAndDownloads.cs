@@ -331,7 +331,7 @@ namespace NorsaTra
                 if (HdTorrentLayout.HasAria(wowRoot) || HdTorrentLayout.ArchivesShort(wowRoot))
                     return;
                 File.WriteAllText(
-                    Path.Combine(wowRoot, ".idn-hd-verified"),
+                    Path.Combine(wowRoot, HdTorrentLayout.MarkerName),
                     DateTime.UtcNow.ToString("o"));
             }
             catch
@@ -408,7 +408,7 @@ namespace NorsaTra
                     existing = 0;
                 }
             }
-            Exception transportEx = null;
+            Exception lastError = null;
             int transportTries = 0;
             for (int attempt = 0; attempt < 6; attempt++)
             {
@@ -423,7 +423,7 @@ namespace NorsaTra
                     if (ex.Message == "CANCELLED")
                         throw;
                     bool drop = IsTransportDrop(ex);
-                    transportEx = TranslateNetError(ex);
+                    lastError = TranslateNetError(ex);
                     // A failure that is not a drop deletes the partial file and restarts from
                     // zero. The cut-off uses the overall attempt index, so after drop, drop,
                     // non-drop the non-drop falls on attempt 2 and the loop stops.
@@ -450,7 +450,7 @@ namespace NorsaTra
             }
             // Throws the translated last error. The generic message is used only if no attempt
             // ever caught an exception.
-            throw transportEx ?? new Exception("Download failed: " + url);
+            throw lastError ?? new Exception("Download failed: " + url);
         }
 
         /// <summary>
@@ -961,10 +961,10 @@ namespace NorsaTra
         {
             // These two files are deleted from every GlueXML folder, including the loose one.
             // Delete failures are ignored.
-            string[] alienOverrides = { "GlueParent.lua", "GlueStrings.lua" };
+            string[] unsafeGlueFiles = { "GlueParent.lua", "GlueStrings.lua" };
             foreach (string glueDir in EnumWorgoblinGlueXmlDirs(wowRoot, includeLoose: true))
             {
-                foreach (string name in alienOverrides)
+                foreach (string name in unsafeGlueFiles)
                 {
                     string path = Path.Combine(glueDir, name);
                     if (!File.Exists(path))

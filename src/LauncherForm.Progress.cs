@@ -89,7 +89,7 @@ namespace NorsaTra
             BtnPause.Text = Xfer.IsPaused ? T["btn_resume"] : T["btn_pause"];
             foreach (Button b in new Button[] { BtnSync, BtnForeverCheck, BtnForeverRepair, ForeverSetupButton, BtnBrowse, BtnAddonSync })
                 if (b != null) b.Enabled = !busy;
-            SetLangChipsEnabled(!busy);
+            SetLangButtonEnabled(!busy);
             UpdateAddonProfileControls();
             ApplyPlayChrome();
         }

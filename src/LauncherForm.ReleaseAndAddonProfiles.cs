@@ -83,13 +83,13 @@ namespace NorsaTra
                         I18n[lang] = dict;
                     }
 
-                    foreach (KeyValuePair<string, object> k in entry)
+                    foreach (KeyValuePair<string, object> kv in entry)
                     {
-                        string val = k.Value != null ? Convert.ToString(k.Value) : null;
+                        string val = kv.Value != null ? Convert.ToString(kv.Value) : null;
                         // Null and empty values are skipped, so a blank entry in the JSON never
                         // erases an existing translation; non-string values are stored in their
                         // Convert.ToString form.
-                        if (!string.IsNullOrEmpty(val)) dict[k.Key] = val;
+                        if (!string.IsNullOrEmpty(val)) dict[kv.Key] = val;
                     }
                 }
             }
@@ -258,18 +258,18 @@ namespace NorsaTra
             // Ignored while other work runs, so two downloads never share the same state.
             if (Busy) return;
             string root;
-            using (FolderBrowserDialog prepare = new FolderBrowserDialog())
+            using (FolderBrowserDialog dlg = new FolderBrowserDialog())
             {
                 if (!string.IsNullOrEmpty(PathForeverRelease) && Directory.Exists(PathForeverRelease))
-                    prepare.SelectedPath = PathForeverRelease;
-                prepare.Description = ReleaseText(
+                    dlg.SelectedPath = PathForeverRelease;
+                dlg.Description = ReleaseText(
                     "Choose a download location. A separate Forever-Release-70532 folder will be created. Playing on NorsaTra still requires the beta; release support is being prepared.",
                     "Оберіть місце завантаження. Буде створена окрема папка Forever-Release-70532. Для гри на NorsaTra поки потрібна бета; підтримка релізу готується.",
                     "Выберите место загрузки. Будет создана отдельная папка Forever-Release-70532. Для игры на NorsaTra пока нужна бета; поддержка релиза готовится.");
-                if (prepare.ShowDialog(this) != DialogResult.OK) return;
+                if (dlg.ShowDialog(this) != DialogResult.OK) return;
                 // The dialog is disposed before any validation runs; root is resolved from the
                 // chosen folder as described in ResolveReleaseDownloadRoot.
-                root = ResolveReleaseDownloadRoot(prepare.SelectedPath);
+                root = ResolveReleaseDownloadRoot(dlg.SelectedPath);
             }
             try
             {
@@ -311,13 +311,13 @@ namespace NorsaTra
                         Str(manifest, "build") != "1.60.1.70532" || !manifest.ContainsKey("launch_enabled") ||
                         Convert.ToBoolean(manifest["launch_enabled"]))
                         throw new InvalidOperationException("Unsupported release manifest");
-                    string plan = Str(manifest, "plan_sha256");
+                    string planHash = Str(manifest, "plan_sha256");
                     // A missing plan_size key throws here and is reported through the same catch
                     // as every other failure.
                     long planSize = Convert.ToInt64(manifest["plan_size"]);
                     // The plan hash must be 64 characters, the length of a hex SHA-256, and the
                     // size must be positive.
-                    if (plan.Length != 64 || planSize <= 0) throw new InvalidOperationException("Invalid release plan");
+                    if (planHash.Length != 64 || planSize <= 0) throw new InvalidOperationException("Invalid release plan");
                     string planMarker = Path.Combine(root, ".idn-release-plan");
                     // The location is checked again on the worker, since the folder may have
                     // changed since the dialog. A non-empty folder is now accepted only when its
@@ -325,14 +325,14 @@ namespace NorsaTra
                     // different plan is not reused.
                     ValidateReleaseDownloadLocation(root);
                     if (Directory.Exists(root) && Directory.GetFileSystemEntries(root).Length > 0 &&
-                        (!File.Exists(planMarker) || File.ReadAllText(planMarker).Trim() != plan))
+                        (!File.Exists(planMarker) || File.ReadAllText(planMarker).Trim() != planHash))
                         throw new InvalidOperationException("release-location-owned");
                     if (Directory.Exists(Path.Combine(root, "_classic_beta_")) || ForeverCdnUpdate.IsSharedBattleNet(root))
                         throw new InvalidOperationException("Keep the release download separate from the beta.");
                     Directory.CreateDirectory(root);
                     // The marker is written before any large download, so a retry or a second run
                     // recognizes the partly filled folder as its own.
-                    File.WriteAllText(planMarker, plan, Encoding.ASCII);
+                    File.WriteAllText(planMarker, planHash, Encoding.ASCII);
                     // Saving the path is posted to the UI thread, so the folder is remembered even
                     // if a later step fails.
                     BeginInvoke(new Action(delegate { PathForeverRelease = root; SaveState(); }));
@@ -341,7 +341,7 @@ namespace NorsaTra
                     // The plan is downloaded only when the local copy is missing or differs in
                     // size or hash; after the download both are checked again and a mismatch
                     // aborts.
-                    if (!File.Exists(planFile) || new FileInfo(planFile).Length != planSize || ForeverCdnUpdate.Sha256(planFile) != plan)
+                    if (!File.Exists(planFile) || new FileInfo(planFile).Length != planSize || ForeverCdnUpdate.Sha256(planFile) != planHash)
                     {
                         TransferMeter meter = new TransferMeter();
                         string planTitle = ReleaseText("Downloading the plan for Forever 70532", "Завантаження плану Forever 70532", "Загрузка плана Forever 70532");
@@ -354,7 +354,7 @@ namespace NorsaTra
                             ReportTransfer(planTitle, got, total > 0 ? total : planSize, meter, false);
                         });
                         ReleasePhase(ReleaseText("Verifying the download plan…", "Перевірка цілісності плану завантаження…", "Проверка целостности плана загрузки…"));
-                        if (new FileInfo(planFile).Length != planSize || ForeverCdnUpdate.Sha256(planFile) != plan)
+                        if (new FileInfo(planFile).Length != planSize || ForeverCdnUpdate.Sha256(planFile) != planHash)
                             throw new InvalidOperationException("Release plan checksum mismatch");
                     }
                     string dataDir = Path.Combine(root, "Data", "data");
@@ -362,7 +362,7 @@ namespace NorsaTra
                     // The base data stage is skipped when its completion marker holds this plan's
                     // hash, which makes a rerun after a later failure resume past the largest
                     // download.
-                    if (!File.Exists(baseMarker) || File.ReadAllText(baseMarker).Trim() != plan)
+                    if (!File.Exists(baseMarker) || File.ReadAllText(baseMarker).Trim() != planHash)
                     {
                         ReleasePhase(T["status_disk_check"]);
                         long existing = 0;
@@ -382,25 +382,25 @@ namespace NorsaTra
                             delegate(string line) { ReleaseLog(line); });
                         // Written only after InstallBase returns without throwing, so a failed
                         // install is tried again on the next run.
-                        File.WriteAllText(baseMarker, plan, Encoding.ASCII);
+                        File.WriteAllText(baseMarker, planHash, Encoding.ASCII);
                     }
                     ReleasePhase(ReleaseText("Downloading and checking game components…", "Завантаження та перевірка компонентів гри…", "Загрузка и проверка компонентов игры…"));
                     // This stage runs on every pass, even when the base data was already complete.
                     ForeverCdnUpdate.DownloadOurFiles(root, manifest,
                         delegate { Xfer.WaitIfPaused(); },
                         delegate(string line) { ReleaseLog(line); });
-                    string wdbDir = Path.Combine(root, "Data", "wowf");
-                    Directory.CreateDirectory(wdbDir);
+                    string wowfDir = Path.Combine(root, "Data", "wowf");
+                    Directory.CreateDirectory(wowfDir);
                     // Every .idx file from Data\data is copied into Data\wowf, replacing older
                     // copies.
                     foreach (string idx in Directory.GetFiles(dataDir, "*.idx"))
-                        File.Copy(idx, Path.Combine(wdbDir, Path.GetFileName(idx)), true);
+                        File.Copy(idx, Path.Combine(wowfDir, Path.GetFileName(idx)), true);
                     string exe = Path.Combine(root, "_forever_", "Wow.exe");
                     // The downloaded Wow.exe must report a file version containing the expected
                     // build; a missing version string counts as a mismatch.
                     if ((FileVersionInfo.GetVersionInfo(exe).FileVersion ?? "").IndexOf("1.60.1.70532", StringComparison.Ordinal) < 0)
                         throw new InvalidOperationException("Release executable version mismatch");
-                    File.WriteAllText(Path.Combine(root, ".idn-release-predownload-complete"), plan, Encoding.ASCII);
+                    File.WriteAllText(Path.Combine(root, ".idn-release-predownload-complete"), planHash, Encoding.ASCII);
                     BeginInvoke(new Action(delegate { PathForeverRelease = root; SaveState(); }));
                     // An add-on sync failure is only logged, so it does not turn a finished game
                     // download into an error.
@@ -535,11 +535,11 @@ namespace NorsaTra
         }
         private static bool IsNewerAddonFile(string local, string remote)
         {
-            long li, ri;
+            long localId, remoteId;
             // Both values must parse as integers, so the comparison is numeric. Example: local
             // "95" and remote "120" give true, where a string comparison would not; any unparsable
             // value gives false.
-            return long.TryParse(local, out li) && long.TryParse(remote, out ri) && ri > li;
+            return long.TryParse(local, out localId) && long.TryParse(remote, out remoteId) && remoteId > localId;
         }
         private static Dictionary<string, string> ReadAddonHistory(string dir)
         {
@@ -615,7 +615,7 @@ namespace NorsaTra
         private string AddonDates(CatalogAddon it)
         {
             if (it == null || !it.Installed) return "";
-            Dictionary<string, string> h = ReadAddonHistory(FindInstalledDir(it, ActiveAddonsDir()));
+            Dictionary<string, string> history = ReadAddonHistory(FindInstalledDir(it, ActiveAddonsDir()));
             string result = "";
             // Dates appear in a fixed order (installed, updated, copied); missing or unparsable
             // entries are skipped. Example: " · Installed <date> · Updated <date>", shown in local
@@ -625,7 +625,7 @@ namespace NorsaTra
             {
                 string key = keys[i];
                 DateTime value;
-                if (!h.ContainsKey(key) || !DateTime.TryParse(h[key], null, System.Globalization.DateTimeStyles.RoundtripKind, out value)) continue;
+                if (!history.ContainsKey(key) || !DateTime.TryParse(history[key], null, System.Globalization.DateTimeStyles.RoundtripKind, out value)) continue;
                 string label = key == "installed_at" ? ReleaseText("Installed", "Встановлено", "Установлено") :
                     key == "updated_at" ? ReleaseText("Updated", "Оновлено", "Обновлено") : ReleaseText("Copied", "Скопійовано", "Скопировано");
                 result += " · " + label + " " + value.ToLocalTime().ToString("g");
@@ -664,11 +664,11 @@ namespace NorsaTra
                             if ((File.GetAttributes(item) & FileAttributes.ReparsePoint) != 0) throw new IOException("Addon contains a link: " + name);
                         }
                         CopyDir(dir, dest);
-                        Dictionary<string, string> h = ReadAddonHistory(dest);
+                        Dictionary<string, string> history = ReadAddonHistory(dest);
                         // migrated_at is added to any history copied along with the add-on, and
                         // AddonDates shows it as the copied date.
-                        h["migrated_at"] = DateTime.UtcNow.ToString("o");
-                        File.WriteAllText(Path.Combine(dest, ".idn-history.json"), new JavaScriptSerializer().Serialize(h));
+                        history["migrated_at"] = DateTime.UtcNow.ToString("o");
+                        File.WriteAllText(Path.Combine(dest, ".idn-history.json"), new JavaScriptSerializer().Serialize(history));
                         copied++;
                     }
                     SetStatus(ReleaseText("Copied addons: ", "Скопійовано додатки: ", "Скопированы дополнения: ") + copied);

@@ -19,7 +19,7 @@ namespace NorsaTra
         /// blanks.
         /// </summary>
         private string ForeverSetupDiagnostic(string path,
-            string have, bool hasFiles, bool shared)
+            string installedBuild, bool hasCascFiles, bool hasSharedFiles)
         {
             string profile = Environment.GetFolderPath
                 (Environment.SpecialFolder.UserProfile);
@@ -32,12 +32,12 @@ namespace NorsaTra
             return string.Join(Environment.NewLine,
                 "NorsaTra Launcher " + Version,
                 "Folder: " + (path.Length == 0 ? "not selected" : path),
-                "Installed build: " + (have.Length == 0 ? "unknown" : have),
+                "Installed build: " + (installedBuild.Length == 0 ? "unknown" : installedBuild),
                 "Required build: " + ForeverProfile.Build,
                 "Signed build profile: " +
                     (ForeverProfileOnline ? "server" : "bundled"),
-                "CASC files detected: " + (hasFiles ? "yes" : "no"),
-                "Shared client files detected: " + (shared ? "yes" : "no"));
+                "CASC files detected: " + (hasCascFiles ? "yes" : "no"),
+                "Shared client files detected: " + (hasSharedFiles ? "yes" : "no"));
         }
 
         /// <summary>

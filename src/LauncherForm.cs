@@ -88,7 +88,7 @@ namespace NorsaTra
         private readonly string AppDataDir;
         private const string ReleasePreloadUrl = "https://wow.norsatra.online/client/downloads/forever-release-70532.json";
         private readonly string StatePath;
-        private readonly string ScriptDir;
+        private readonly string ProgramDir;
         private Dictionary<string, object> Config;
         private Dictionary<string, Dictionary<string, string>> I18n;
         /// <summary>
@@ -354,7 +354,7 @@ namespace NorsaTra
         {
             // Folder of the running assembly, used below to find i18n.json. It becomes "." if the
             // directory name comes back null.
-            ScriptDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? ".";
+            ProgramDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? ".";
             // With no argument this resolves to LocalApplicationData\VelveLor. A given path, even a
             // relative one, is made absolute against the current directory.
             AppDataDir = String.IsNullOrEmpty(stateDirectory)
@@ -380,7 +380,7 @@ namespace NorsaTra
             }
             // Merged after the English copies are made, so entries from the i18n.json file beside
             // the program replace the copied English text.
-            MergeI18nJson(Path.Combine(ScriptDir, "i18n.json"));
+            MergeI18nJson(Path.Combine(ProgramDir, "i18n.json"));
             // Restores saved fields such as Lang, the channel paths and the options. The checks
             // that follow correct whatever it left empty or invalid.
             LoadState();

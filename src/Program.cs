@@ -15,7 +15,7 @@ namespace NorsaTra
         /// <summary>
         /// Folder of crash.log; the default state folder until Main knows the real one.
         /// </summary>
-        private static string CrashDir = Path.Combine(
+        private static string StateDir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VelveLor");
 
         [STAThread]
@@ -30,8 +30,8 @@ namespace NorsaTra
             {
                 if (args.Length > 0 && args[0].Length > 0)
                 {
-                    CrashDir = Path.GetFullPath(args[0]);
-                    form = new LauncherForm(CrashDir);
+                    StateDir = Path.GetFullPath(args[0]);
+                    form = new LauncherForm(StateDir);
                 }
                 else
                     form = new LauncherForm();
@@ -54,8 +54,8 @@ namespace NorsaTra
         {
             try
             {
-                Directory.CreateDirectory(CrashDir);
-                File.AppendAllText(Path.Combine(CrashDir, "crash.log"),
+                Directory.CreateDirectory(StateDir);
+                File.AppendAllText(Path.Combine(StateDir, "crash.log"),
                     DateTime.UtcNow.ToString("o") + " " + ex + Environment.NewLine);
             }
             catch { }

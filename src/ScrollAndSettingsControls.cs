@@ -131,19 +131,19 @@ namespace NorsaTra
             // left uncovered.
             g.Clear(this.BackColor);
             System.Drawing.Rectangle track = TrackRect;
-            using (System.Drawing.SolidBrush tr = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(28, 22, 18)))
-                g.FillRectangle(tr, track);
-            using (System.Drawing.Pen trc = new System.Drawing.Pen(System.Drawing.Color.FromArgb(140, 212, 175, 98)))
-                g.DrawRectangle(trc, track.X, track.Y, track.Width - 1, track.Height - 1);
+            using (System.Drawing.SolidBrush trackFill = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(28, 22, 18)))
+                g.FillRectangle(trackFill, track);
+            using (System.Drawing.Pen trackEdge = new System.Drawing.Pen(System.Drawing.Color.FromArgb(140, 212, 175, 98)))
+                g.DrawRectangle(trackEdge, track.X, track.Y, track.Width - 1, track.Height - 1);
             System.Drawing.Rectangle th = ThumbRect;
             if (th.Height > 0)
             {
                 // The thumb is solid when there is room to scroll and faded when the content fits.
-                using (System.Drawing.SolidBrush tb = new System.Drawing.SolidBrush(MaxScroll > 0
+                using (System.Drawing.SolidBrush thumbFill = new System.Drawing.SolidBrush(MaxScroll > 0
                     ? System.Drawing.Color.FromArgb(212, 175, 98) : System.Drawing.Color.FromArgb(80, 212, 175, 98)))
-                    g.FillRectangle(tb, th);
-                using (System.Drawing.Pen tbc = new System.Drawing.Pen(System.Drawing.Color.FromArgb(240, 210, 140)))
-                    g.DrawRectangle(tbc, th.X, th.Y, th.Width - 1, th.Height - 1);
+                    g.FillRectangle(thumbFill, th);
+                using (System.Drawing.Pen thumbEdge = new System.Drawing.Pen(System.Drawing.Color.FromArgb(240, 210, 140)))
+                    g.DrawRectangle(thumbEdge, th.X, th.Y, th.Width - 1, th.Height - 1);
             }
         }
 
@@ -207,13 +207,13 @@ namespace NorsaTra
             // Eases by moving 28% of the remaining distance per tick, truncated. For example, from
             // 0 toward 96 it goes 26, then 45, then 59.
             int remain = TargetY - CurrentY;
-            int step = CurrentY + (int)(remain * 0.28);
+            int nextY = CurrentY + (int)(remain * 0.28);
             // Near the end, 28% truncates to zero (a remainder of 3 gives 0.84, which becomes 0).
             // Stepping 1 px toward the target guarantees the animation finishes.
-            if (step == CurrentY && TargetY != CurrentY) step = CurrentY + System.Math.Sign(remain);
+            if (nextY == CurrentY && TargetY != CurrentY) nextY = CurrentY + System.Math.Sign(remain);
             // Within 1 px it snaps exactly onto the target and stops the timer.
-            if (System.Math.Abs(TargetY - step) <= 1) { step = TargetY; Anim.Stop(); }
-            CurrentY = step;
+            if (System.Math.Abs(TargetY - nextY) <= 1) { nextY = TargetY; Anim.Stop(); }
+            CurrentY = nextY;
             ApplyOffset();
         }
 
@@ -266,13 +266,13 @@ namespace NorsaTra
             int viewH = System.Math.Max(1, this.Height);
             int thumbH = ThumbRect.Height;
             int span = System.Math.Max(1, viewH - thumbH - 4);
-            int nt = e.Y - DragOff;
-            if (nt < 2) nt = 2;
-            if (nt > span + 2) nt = span + 2;
+            int thumbTop = e.Y - DragOff;
+            if (thumbTop < 2) thumbTop = 2;
+            if (thumbTop > span + 2) thumbTop = span + 2;
             int max = MaxScroll;
             // Inverse of the ThumbRect mapping. With span 356 and max 900, a thumb top of 180
             // gives (180-2)*900/356 = 450.
-            TargetY = max <= 0 ? 0 : (int)((long)(nt - 2) * max / span);
+            TargetY = max <= 0 ? 0 : (int)((long)(thumbTop - 2) * max / span);
             // CurrentY is set directly so the content follows the pointer without easing. A
             // running animation then stops on its next tick, since nothing is left to cover.
             CurrentY = TargetY;
@@ -513,7 +513,7 @@ namespace NorsaTra
             // Runs once here so the knob is placed and drawn in its off position before the first
             // resize.
             LayoutKnob();
-            PaintKnob();
+            SnapKnob();
         }
 
         public void SetTexts(string title, string hint)
@@ -548,7 +548,7 @@ namespace NorsaTra
             LblTitle.Cursor = System.Windows.Forms.Cursors.Hand;
         }
 
-        void PaintKnob()
+        void SnapKnob()
         {
             // Snaps the knob to the current state without animating.
             Knob.SetOn(On, false);
@@ -616,10 +616,10 @@ namespace NorsaTra
                 System.Drawing.Color off = System.Drawing.Color.FromArgb(60, 54, 50);
                 // Fill and edge fade toward the accent with Pos, so mid-animation frames show
                 // in-between colors.
-                System.Drawing.Color on = Blend(off, Theme.Accent, Pos);
+                System.Drawing.Color trackColor = Blend(off, Theme.Accent, Pos);
                 using (System.Drawing.Drawing2D.GraphicsPath p = ChromePaint.Round(track, radius))
                 {
-                    using (System.Drawing.SolidBrush fill = new System.Drawing.SolidBrush(on))
+                    using (System.Drawing.SolidBrush fill = new System.Drawing.SolidBrush(trackColor))
                     using (System.Drawing.Pen edge = new System.Drawing.Pen(Blend(System.Drawing.Color.FromArgb(110, 100, 90), Theme.AccentBright, Pos)))
                     {
                         g.FillPath(fill, p);
@@ -709,7 +709,7 @@ namespace NorsaTra
             Relayout();
             // A second Relayout is posted to run after the current message has been handled,
             // picking up any card heights that change by then. Any failure to post is ignored.
-            if (this.IsHandleCreated) { try { this.BeginInvoke((System.Delegate)(new System.Action(Relayout))); } catch { } }
+            if (this.IsHandleCreated) { try { this.BeginInvoke(new System.Action(Relayout)); } catch { } }
         }
     }
 }
